@@ -20,9 +20,8 @@ public partial class App : Application
     /// Registers every brush key before any window is built, so DynamicResource lookups in the
     /// windows find a value on first layout.
     /// </summary>
-    public override void Initialize()
+    private void AddResources()
     {
-        Styles.Add(new FluentTheme());
         // Colours are 0xAARRGGBB, so a leading FF is fully opaque. These keys and the dashboard
         // keys below live in the flat dictionary and resolve the same under Dark and Light.
         Resources["Bg0"] = new SolidColorBrush(Color.FromUInt32(0xFF0B111F));
@@ -195,19 +194,5 @@ public partial class App : Application
         // dictionary already stored for that variant.
         Resources.ThemeDictionaries[ThemeVariant.Dark] = dark;
         Resources.ThemeDictionaries[ThemeVariant.Light] = light;
-    }
-
-    public override void OnFrameworkInitializationCompleted()
-    {
-        // Only the classic desktop lifetime gets a main window here. Under any other lifetime none
-        // is created.
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            // Constructing MainWindow reads saved settings and applies the accent, which relies on
-            // the brushes registered in Initialize.
-            desktop.MainWindow = new MainWindow();
-        }
-
-        base.OnFrameworkInitializationCompleted();
     }
 }

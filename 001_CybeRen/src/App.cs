@@ -23,6 +23,7 @@ namespace CybeRen
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);
+            AddResources();
 
             // Задержка тачек.
             ToolTip.TipProperty.Changed.AddClassHandler<Control>((control, _) =>

@@ -180,9 +180,9 @@ public sealed class RecordingsView : UserControl
         if (first != null) Session.Select(first);
         Session.Changed();
         // With 3 new files, one of them with lines restored, the notice reads added 3, from the
-        // project file 1, at Good level; with 0 added it is a Warn.
+        // project file 1, at Ok level; with 0 added it is a Warn.
         Session.Notify(added == 0 ? Lang.T("Эти записи уже в списке.")
             : recalled > 0 ? Lang.F("Добавлено записей: {0}; линии из файла проекта рядом с ними: {1}", added, recalled)
-            : Lang.F("Добавлено записей: {0}", added), added > 0 ? Level.Good : Level.Warn);
+            : Lang.F("Добавлено записей: {0}", added), added > 0 ? Level.Ok : Level.Warn);
     }
 }
