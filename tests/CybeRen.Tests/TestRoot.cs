@@ -39,8 +39,8 @@ public static class TestRoot
         Directory.CreateDirectory(folder);
         var file = Path.Combine(folder, name);
         if (!File.Exists(file))
-            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", $"color=black:s=640x480:r=25:d={seconds}",
-                "-vf", $"drawbox=x='t*200-100':y={y}:w={w}:h={h}:color=white:t=fill", "-c:v", "mpeg4", "-q:v", "3", file);
+            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", $"color=black:s=640x480:r=25:d={seconds}", "-f", "lavfi", "-i", $"color=white:s={w}x{h}:r=25",
+                "-filter_complex", $"[0][1]overlay=x='t*200-100':y={y}:shortest=1", "-c:v", "mpeg4", "-q:v", "3", file);
         return file;
     }
 
