@@ -174,8 +174,8 @@ public static class Lang
             else if (c is ContentControl cc && cc.Content is string cs && Translate(cc, nameof(ContentControl.Content), cs) is { } cw && cw != cs)
                 cc.Content = cw;
             // "Placeholder" is only the key in Seen, and it must stay the same between walks.
-            if (c is TextBox tx && tx.PlaceholderText is { } tp && Translate(tx, "Placeholder", tp) is { } twm) tx.PlaceholderText = twm;
-            if (ToolTip.GetTip(c) is string tip && Translate(c, nameof(ToolTip.Tip), tip) is { } twp) ToolTip.SetTip(c, twp);
+            if (c is TextBox tx && tx.Watermark is { } tp && Translate(tx, "Placeholder", tp) is { } twm) tx.Watermark = twm;
+            if (ToolTip.GetTip(c) is string tip && Translate(c, "Tip", tip) is { } twp) ToolTip.SetTip(c, twp);
         }
     }
 }
