@@ -160,7 +160,7 @@ public static class Lang
     };
 
     // Translate every text property of a freshly built visual tree:
-    // TextBlock.Text, string ContentControl.Content, TextBox.PlaceholderText
+    // TextBlock.Text, string ContentControl.Content, TextBox.Watermark
     // and string tool tips.
     public static void Walk(ILogical root)
     {
