@@ -30,7 +30,7 @@ public static class TestRoot
     }
 
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>A black clip with a white box driven across it from left to right at the given
     /// height, one crossing of the frame's middle in about three seconds.</summary>
