@@ -32,8 +32,9 @@ public sealed class Recording
     public double Fps { get; set; }
     public double Seconds { get; set; }
 
-    [JsonIgnore] public string Name => System.IO.Path.GetFileName(Path);
-    [JsonIgnore] public string Stem => System.IO.Path.GetFileNameWithoutExtension(Path);
+    // A list written on Windows keeps backslashes, which are no separator elsewhere.
+    [JsonIgnore] public string Name => System.IO.Path.GetFileName(Path.Replace('\\', '/'));
+    [JsonIgnore] public string Stem => System.IO.Path.GetFileNameWithoutExtension(Name);
     [JsonIgnore] public bool Exists => File.Exists(Path);
 
     [JsonIgnore]
