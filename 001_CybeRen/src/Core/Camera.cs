@@ -75,7 +75,7 @@ public sealed class Camera
         return null;
     }
 
-    static bool IsGateName(string name) => name.EndsWith(":in", StringComparison.Ordinal) || name.EndsWith(":out", StringComparison.Ordinal);
+    internal static bool IsGateName(string name) => name.EndsWith(":in", StringComparison.Ordinal) || name.EndsWith(":out", StringComparison.Ordinal);
 }
 
 /// <summary>One counting line or gate, in frame pixels. The arrow is the left normal of P1→P2.</summary>

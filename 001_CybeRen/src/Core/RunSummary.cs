@@ -41,7 +41,7 @@ public sealed class RunSummary
         => keys.OrderBy(Kind).ThenBy(k => k, Natural.Instance).ThenBy(k => k, StringComparer.Ordinal);
 
     static int Kind(string key)
-        => key.Contains(" → ") ? 2 : key.EndsWith(":in", StringComparison.Ordinal) || key.EndsWith(":out", StringComparison.Ordinal) ? 1 : 0;
+        => key.Contains(" → ") ? 2 : Camera.IsGateName(key) ? 1 : 0;
 
     /// <summary>Runs of digits compare as numbers, the rest ordinally.</summary>
     sealed class Natural : IComparer<string>

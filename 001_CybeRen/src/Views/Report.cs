@@ -116,7 +116,7 @@ static class Report
         return rows;
     }
 
-    /// <summary>events.csv as records by column name; empty when the file is missing.</summary>
+    /// <summary>A CSV file of the run (events.csv, review.csv) as records by column name; empty when the file is missing.</summary>
     public static List<Dictionary<string, string>> Records(string file)
     {
         if (!File.Exists(file)) return new();

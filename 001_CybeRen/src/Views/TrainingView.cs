@@ -238,11 +238,9 @@ public sealed class TrainingView : UserControl
     static Dictionary<int, string> ReadMarks(string folder)
     {
         var marks = new Dictionary<int, string>();
-        var file = Path.Combine(folder, "review.csv");
-        if (!File.Exists(file)) return marks;
         // A later row of the same event wins.
-        foreach (var row in Csv(file).Skip(1))
-            if (row.Length >= 2 && int.TryParse(row[0], out var number)) marks[number] = row[1];
+        foreach (var row in Report.Records(Path.Combine(folder, "review.csv")))
+            if (int.TryParse(row.GetValueOrDefault("event"), out var number)) marks[number] = row.GetValueOrDefault("class") ?? "";
         return marks;
     }
 
@@ -250,54 +248,14 @@ public sealed class TrainingView : UserControl
     static List<Vehicle> Read(string file)
     {
         var vehicles = new List<Vehicle>();
-        if (!File.Exists(file)) return vehicles;
-        var rows = Csv(file);
-        if (rows.Count == 0) return vehicles;
-        var head = rows[0];
-        string Cell(string[] row, string name)
+        foreach (var row in Report.Records(file))
         {
-            var i = Array.IndexOf(head, name);
-            return i >= 0 && i < row.Length ? row[i] : "";
-        }
-        foreach (var row in rows.Skip(1))
-        {
-            if (!int.TryParse(Cell(row, "event"), out var number)) continue;
-            vehicles.Add(new Vehicle(number, Cell(row, "maneuver"), Cell(row, "detector"), Cell(row, "verified"),
-                Cell(row, "class"), Cell(row, "disputed") == "1", Cell(row, "crop")));
+            string Cell(string name) => row.GetValueOrDefault(name) ?? "";
+            if (!int.TryParse(Cell("event"), out var number)) continue;
+            vehicles.Add(new Vehicle(number, Cell("maneuver"), Cell("detector"), Cell("verified"),
+                Cell("class"), Cell("disputed") == "1", Cell("crop")));
         }
         return vehicles;
-    }
-
-    /// <summary>Rows of a CSV file as Python's csv module writes it: fields in double quotes when they hold a comma, a quote or a line break.</summary>
-    static List<string[]> Csv(string file)
-    {
-        var rows = new List<string[]>();
-        var text = File.ReadAllText(file);
-        var row = new List<string>();
-        var field = new System.Text.StringBuilder();
-        bool quoted = false;
-        for (var i = 0; i < text.Length; i++)
-        {
-            var c = text[i];
-            if (quoted)
-            {
-                if (c != '"') field.Append(c);
-                else if (i + 1 < text.Length && text[i + 1] == '"') { field.Append('"'); i++; }
-                else quoted = false;
-            }
-            else if (c == '"') quoted = true;
-            else if (c == ',') { row.Add(field.ToString()); field.Clear(); }
-            else if (c == '\n' || c == '\r')
-            {
-                // "\r\n" ends one row, not two.
-                if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
-                row.Add(field.ToString()); field.Clear();
-                rows.Add(row.ToArray()); row.Clear();
-            }
-            else field.Append(c);
-        }
-        if (field.Length > 0 || row.Count > 0) { row.Add(field.ToString()); rows.Add(row.ToArray()); }
-        return rows;
     }
 
     /// <summary>
