@@ -9,7 +9,8 @@
 #         [--end S --snapshot-every N] [--classes C]
 #                           counts moving objects that differ from the background: frames come from
 #                           ffmpeg at most 320 px wide (rgb24, for crops and snapshots) and are looked
-#                           at in grey at half that; a running background (selective update), a
+#                           at in grey at half that; a background (the median of frames across the
+#                           recording, then a running one with selective update), a
 #                           threshold and connected components give blobs, nearest-centroid tracking
 #                           gives tracks, and a track counts once per line when its step crosses it.
 #   classify --run R        recomputes class/disputed of events.csv and by_class/classes of summary.json
@@ -353,6 +354,25 @@ def crossing(p1, p2, line):
     return p1[0] + (p2[0] - p1[0]) * k, p1[1] + (p2[1] - p1[1]) * k
 
 
+def grey_of(rgb, pw, gh):
+    """The green of every other pixel of every other row: the small grey picture blobs are found in."""
+    row = pw * 3
+    return b"".join(rgb[2 * y * row + 1:2 * y * row + row:6] for y in range(gh))
+
+
+def still_background(video, seconds, pw, ph, gh):
+    """The per-pixel median of nine frames spread over the recording (×16): what stays put is the
+    road, so a vehicle in the first frame leaves no ghost behind."""
+    samples = []
+    for k in range(9):
+        out = subprocess.run([tool("ffmpeg"), "-v", "error", "-nostdin", "-ss", f"{seconds * (k + 0.5) / 9:.2f}",
+                              "-i", video, "-frames:v", "1", "-vf", f"scale={pw}:{ph}", "-pix_fmt", "rgb24",
+                              "-f", "rawvideo", "-"], stdout=subprocess.PIPE, stderr=subprocess.DEVNULL).stdout
+        if len(out) == pw * ph * 3:
+            samples.append(grey_of(out, pw, gh))
+    return [sorted(p)[len(p) // 2] * 16 for p in zip(*samples)] if samples else None
+
+
 def blobs(fg, gw, gh):
     """Connected groups of foreground pixels (neighbours up to 2 px apart): [(x0, y0, x1, y1, n)]."""
     mask = bytearray(gw * gh)
@@ -446,7 +466,7 @@ def count(a):
     counts = {m: 0 for m in names}
     events, tracks, next_track = [], [], 1
     t16 = THRESHOLD * 16
-    bg = None
+    bg = still_background(a.video, min(seconds, a.end) if trial else seconds, pw, ph, gh)
     snap_every = a.snapshot_every if trial and a.snapshot_every and a.snapshot_every > 0 else 0
     next_snap = snap_every / 2 if snap_every else None
 
@@ -483,8 +503,7 @@ def count(a):
             rgb = reader.stdout.read(size)
             if len(rgb) < size:
                 break
-            row = pw * 3
-            grey = b"".join(rgb[2 * y * row + 1:2 * y * row + row:6] for y in range(gh))
+            grey = grey_of(rgb, pw, gh)
             if bg is None:
                 bg = [v * 16 for v in grey]
             diff = [v * 16 - b for v, b in zip(grey, bg)]
