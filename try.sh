@@ -12,11 +12,11 @@ mkdir -p "$out/data/config" "$out/videos"
 cp -R dist "$out/root"
 # Five recordings of one frame size, a white box crossing the frame from left to right every five
 # seconds, each at its own height and time so that no two files or pictures are alike; the third
-# one's box is a truck's size. The walk scenario leaves the one named last.avi without lines.
+# one's box is a bus's size. The walk scenario leaves the one named last.avi without lines.
 items=""
 for n in 1 2 3 4 5; do
     name=clip$n; [ $n = 5 ] && name=last
-    box=80x50; [ $n = 3 ] && box=160x100
+    box=80x50; [ $n = 3 ] && box=200x120
     ffmpeg -v error -f lavfi -i color=black:s=640x480:r=25:d=40 -f lavfi -i color=white:s=$box:r=25 \
         -filter_complex "[0][1]overlay=x='mod(t*200+$((150 * n)),1000)-100':y=$((100 + 50 * n)):shortest=1" \
         -c:v mpeg4 -q:v 3 "$out/videos/$name.avi"
