@@ -160,7 +160,7 @@ public static class Lang
     };
 
     // Translate every text property of a freshly built visual tree:
-    // TextBlock.Text, string ContentControl.Content, TextBox.Watermark
+    // TextBlock.Text, string ContentControl.Content, TextBox.PlaceholderText
     // and string tool tips.
     public static void Walk(ILogical root)
     {
@@ -174,7 +174,7 @@ public static class Lang
             else if (c is ContentControl cc && cc.Content is string cs && Translate(cc, nameof(ContentControl.Content), cs) is { } cw && cw != cs)
                 cc.Content = cw;
             // "Placeholder" is only the key in Seen, and it must stay the same between walks.
-            if (c is TextBox tx && tx.Watermark is { } tp && Translate(tx, "Placeholder", tp) is { } twm) tx.Watermark = twm;
+            if (c is TextBox tx && tx.PlaceholderText is { } tp && Translate(tx, "Placeholder", tp) is { } twm) tx.PlaceholderText = twm;
             if (ToolTip.GetTip(c) is string tip && Translate(c, "Tip", tip) is { } twp) ToolTip.SetTip(c, twp);
         }
     }

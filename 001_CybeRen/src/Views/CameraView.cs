@@ -149,7 +149,7 @@ public sealed class CameraView : UserControl
         Button copyPrevious = Ui.Btn("КАК У ПРЕДЫДУЩЕЙ", CopyFromPrevious, "small", "Копирует линии, ворота и зоны ближайшей записи выше по списку, у которой они есть. Для записей одной съёмки с одной точки: скопировать и, если кадр сдвинулся, подвинуть концы. Копия своя: правка здесь не меняет ту запись.", "copy");
         foreach (Button b in new[] { _save, revert, copyPrevious }) b.Margin = new Thickness(0, 0, 5, 5);
 
-        _name.Watermark = "Название: место и направление съёмки";
+        _name.PlaceholderText = "Название: место и направление съёмки";
         _name.TextChanged += (_, _) => { if (!_filling && _camera is not null && _camera.Name != _name.Text) { _camera.Name = _name.Text ?? ""; Touch(); } };
 
         Border setup = Ui.Card("РАССТАНОВКА", Ui.VStack(8, _name, Ui.Wrap(_save, revert, copyPrevious), _state),
@@ -890,7 +890,7 @@ public sealed class CameraView : UserControl
                 v => line.Pos = v.Trim());
             TextBox neg = Field(line.Neg, 96, "Имя манёвра машин, пересекающих линию против стрелки. То же имя, что у манёвра по стрелке, — считать всех вместе. Стереть имя — то же, что выбрать ЛИНИЯ: встречные не считаются.",
                 v => line.Neg = v.Trim());
-            neg.Watermark = "не считать";
+            neg.PlaceholderText = "не считать";
 
             // Две кнопки направления: стрелка линии и обратная ей; нажатая — та, что на кадре
             string arrowTip = "В какую сторону кадра едут машины, которых считает линия. Нажатая кнопка — та же стрелка, что стоит в середине линии на кадре. Её задаёт и движение мыши, когда линию проводят.";
