@@ -312,7 +312,8 @@ public static class DevShots
         var recording = Session.Current;
         if (recording == null) { report.AppendLine("count: no recording"); return; }
         CountProgress? last = null;
-        Session.Counting += p => last = p;
+        Action<CountProgress> watch = p => last = p;
+        Session.Counting += watch;
         var run = Session.CountAsync(new[] { recording }, 20);
         // The poll runs at most 240 × 500 ms = 2 minutes. The await below waits for the rest
         // without a limit.
@@ -325,6 +326,7 @@ public static class DevShots
                 Save(window, Path.Combine(Dir, "scenario-count-running.png"));
         }
         await run;
+        Session.Counting -= watch;
         report.AppendLine(last != null
             ? $"count: last progress frame {last.Frame}/{last.Frames}, rate {last.Rate}, backend {last.Backend}, workers {last.Workers}, counts {string.Join(" ", last.Counts.Select(c => c.Key + "=" + c.Value))}"
             : "count: no progress came");
@@ -419,7 +421,8 @@ public static class DevShots
         window.Go("camera");
         var panel = window.View<CameraView>("camera");
         var notices = new List<string>();
-        Session.Notice += (text, level) => notices.Add($"{level}: {text}");
+        Action<string, Level> note = (text, level) => notices.Add($"{level}: {text}");
+        Session.Notice += note;
         // What the walk left open is saved first, so selecting a does not start with a pending
         // edit.
         panel.SaveNow();
@@ -544,6 +547,7 @@ public static class DevShots
                 : "guard 02 FAIL: the count ended before the edit could be made"
             : "guard 02 FAIL: NO run of the first recording");
         report.AppendLine($"guard 04 {Yes(b.Runs().Count == 0 && c.Runs().Count == 1)}: the mark of {b.Name} was taken off while {a.Name} was counted: runs of {b.Name} {b.Runs().Count} (must be 0), of {c.Name} {c.Runs().Count} (must be 1)");
+        Session.Notice -= note;
         foreach (string text in notices) report.AppendLine("guard notice: " + text);
 
         // An edit left unsaved at the close must still reach the lines file; it is read after the window has closed.
@@ -563,10 +567,12 @@ public static class DevShots
     {
         window.Go("count");
         var notices = new List<string>();
-        Session.Notice += (text, level) => notices.Add($"{level}: {text}");
+        Action<string, Level> note = (text, level) => notices.Add($"{level}: {text}");
+        Session.Notice += note;
         bool heldWhileCounting = false;
         // |= keeps the flag true once any progress report saw sleep held off.
-        Session.Counting += _ => heldWhileCounting |= Awake.Held;
+        Action<CountProgress> watch = _ => heldWhileCounting |= Awake.Held;
+        Session.Counting += watch;
 
         // Which recordings of the queue are placed before the start and after it.
         var queue = Session.Queue();
@@ -581,6 +587,8 @@ public static class DevShots
         }
         await work;
         await Task.Delay(500);
+        Session.Notice -= note;
+        Session.Counting -= watch;
         report.AppendLine($"queue: placed after the start: {string.Join(", ", queue.Select(r => r.Name + (r.Placed ? "+" : "-")))}");
         foreach (string text in notices) report.AppendLine("queue: " + text);
         foreach (var r in queue) report.AppendLine($"queue: {r.Name}: runs {r.Runs().Count}");
@@ -606,7 +614,8 @@ public static class DevShots
         if (!view.CanInstallNeeded) { report.AppendLine("setup: INSTALL WHAT IS NEEDED is not enabled: this machine lacks nothing"); return; }
         // The notices an installation reports are written down after it.
         var notices = new List<string>();
-        Session.Notice += (text, level) => notices.Add($"{level}: {text}");
+        Action<string, Level> note = (text, level) => notices.Add($"{level}: {text}");
+        Session.Notice += note;
         var started = DateTime.Now;
         // The question before the download is answered yes, and what it asked is written down.
         Dialogs.Answer = text => { report.AppendLine("setup: asked before the download: " + text.Replace("\n\n", " | ")); return true; };
@@ -626,6 +635,7 @@ public static class DevShots
         }
         report.AppendLine($"setup: the installation ended: {!Session.Busy}, minutes {(DateTime.Now - started).TotalMinutes:0.0}");
         await WaitReady();
+        Session.Notice -= note;
         foreach (string text in notices) report.AppendLine("setup: " + text);
         report.AppendLine($"setup: after: {Reading()}");
         report.AppendLine($"setup: the engine is installed {Core.Engine.Installed}, ffmpeg found {Core.Ffmpeg.Ready}, install\\download left behind {Directory.Exists(Core.Paths.Install("download"))}");

@@ -78,6 +78,20 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task The_machine_probe_answers_though_it_writes_much_to_standard_error()
+    {
+        var script = Paths.Install("Check-Machine.ps1");
+        var probe = File.ReadAllText(script);
+        // 256 KB of warnings before the answer, more than a pipe holds.
+        File.WriteAllText(script, "head -c 262144 /dev/zero | tr '\\0' w >&2\n" + probe);
+        var folder = Environment.CurrentDirectory;
+        // The probe's PowerShell is found from the root, the working folder Start.exe gives.
+        Environment.CurrentDirectory = TestRoot.Root;
+        try { Assert.NotNull(await MachineInfo.ReadAsync().WaitAsync(TimeSpan.FromSeconds(60), TestContext.Current.CancellationToken)); }
+        finally { Environment.CurrentDirectory = folder; File.WriteAllText(script, probe); }
+    }
+
+    [Fact]
     public void A_broken_summary_loads_as_null()
     {
         var file = Path.Combine(Scratch("summary"), "summary.json");

@@ -61,9 +61,11 @@ public sealed class MachineInfo
         try
         {
             using var p = Process.Start(psi)!;
-            // Standard output is read to the end before waiting for exit, so a full output pipe
-            // cannot stall the script.
+            // Standard error is drained alongside standard output, both before waiting for exit,
+            // so neither full pipe can stall the script.
+            var errors = p.StandardError.ReadToEndAsync();
             var output = await p.StandardOutput.ReadToEndAsync();
+            await errors;
             await p.WaitForExitAsync();
             // Only the last JSON line: anything the script printed on its way
             // here must not be parsed as its answer.

@@ -126,15 +126,22 @@ public sealed class AboutView : UserControl
     /// <summary>В светлой теме тексты по смыслу темнеют, и логотип идёт под тот же фон.</summary>
     void UpdateLockup()
     {
+        // The lockup it replaces is released once the new one is in place.
+        var old = _lockup.Source as Bitmap;
         _lockup.Source = Load(ActualThemeVariant == ThemeVariant.Light
             ? "Briterel_Lockup_Light_1800.png" : "Briterel_Lockup_Dark_1800.png");
+        old?.Dispose();
     }
 
     static Bitmap? Load(string name)
     {
         // Any failure to open or decode the asset yields null, so the logo area stays empty
         // instead of the view throwing while the theme switches.
-        try { return new Bitmap(AssetLoader.Open(new Uri("avares://CybeRen/Assets/brand/" + name))); }
+        try
+        {
+            using var asset = AssetLoader.Open(new Uri("avares://CybeRen/Assets/brand/" + name));
+            return new Bitmap(asset);
+        }
         catch { return null; }
     }
 }

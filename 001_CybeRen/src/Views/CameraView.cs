@@ -208,9 +208,9 @@ public sealed class CameraView : UserControl
             if (e.Property != IsVisibleProperty) return;
             if (IsVisible)
             {
-                // Reopens only when the selection changed or no feed is running, so showing the
-                // view again keeps the current frame.
-                if (_recording != Session.Current || _feed is null) _ = OpenAsync(Session.Current);
+                // Reopens only when the selection changed or no feed is running and no edits are
+                // pending, so showing the view again keeps the current frame and unsaved lines.
+                if (_recording != Session.Current || _feed is null && !_dirty) _ = OpenAsync(Session.Current);
             }
             else Pause();
         };
@@ -321,6 +321,7 @@ public sealed class CameraView : UserControl
         ShowState();
 
         _image.Source = null;
+        _bitmap?.Dispose();
         _bitmap = null;
         if (recording is null)
         {
@@ -672,9 +673,14 @@ public sealed class CameraView : UserControl
         if (_camera is null) return;
         if (File.Exists(_camera.File))
         {
-            // If the file cannot be read, the current layout stays but is still marked clean.
+            // If the file cannot be read, the current layout stays, still marked unsaved, and the
+            // reason is told.
             try { _camera = Camera.Load(_camera.File); }
-            catch { }
+            catch (Exception e)
+            {
+                Session.Notify(Lang.F("Линии записи «{0}» не читаются: {1}", _recording?.Name ?? _camera.Id, e.Message), Level.Bad);
+                return;
+            }
         }
         else
         {
@@ -760,7 +766,11 @@ public sealed class CameraView : UserControl
         foreach (Border border in _zones.Children.OfType<Border>())
         {
             if (border.Tag is (Zone zone, TextBlock geometry))
-                geometry.Text = $"{zone.X1},{zone.Y1} – {zone.X2},{zone.Y2}";
+            {
+                // The detector's name stays beside the coordinates, as the zone's row shows it.
+                string coords = $"{zone.X1},{zone.Y1} – {zone.X2},{zone.Y2}";
+                geometry.Text = zone.Model.Length > 0 ? Lang.F("{0} · детектор {1}", coords, System.IO.Path.GetFileNameWithoutExtension(zone.Model)) : coords;
+            }
         }
         foreach (Action sync in _arrows) sync();
     }

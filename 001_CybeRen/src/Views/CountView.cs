@@ -336,8 +336,8 @@ public sealed class CountView : UserControl
             if (p == null) { b.Name.Text = Lang.F("{0} — счёт запускается", r.Name); b.State.Text = ""; continue; }
             b.Name.Text = $"{r.Name} — {Share(p):P0}";
             // Remaining time in seconds is frames left divided by frames per second, e.g. (9000 −
-            // 3000) / 25 = 240 s; a zero rate gives 0 rather than dividing by zero.
-            var eta = p.Rate > 0 ? (p.Frames - p.Frame) / p.Rate : 0;
+            // 3000) / 25 = 240 s; a zero rate, or a total not known yet, gives 0.
+            var eta = p.Rate > 0 ? Math.Max(0, p.Frames - p.Frame) / p.Rate : 0;
             b.State.Text = Lang.F("{0} кадров/с · осталось около {1}", p.Rate.ToString("0.0"), Ffmpeg.Clock(eta));
 
             // A separate column per turn direction found in this recording, plus a total.

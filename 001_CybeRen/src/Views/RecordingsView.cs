@@ -155,7 +155,7 @@ public sealed class RecordingsView : UserControl
         // when a whole folder was added.
         Session.Settings.LastFolder = Path.GetDirectoryName(paths[0]) ?? "";
         Session.Settings.Save();
-        var added = 0; var recalled = 0; Recording? first = null;
+        var added = 0; var recalled = 0; var unreadable = 0; Recording? first = null;
         foreach (var path in paths)
         {
             // A path already in the library is skipped silently and counts toward neither total,
@@ -163,7 +163,7 @@ public sealed class RecordingsView : UserControl
             // notice.
             if (Session.Library.Find(path) != null) continue;
             var info = await Ffmpeg.ProbeAsync(path);
-            if (info == null) { Session.Notify(Lang.F("{0}: не удалось прочитать как видео.", Path.GetFileName(path)), Level.Warn); continue; }
+            if (info == null) { Session.Notify(Lang.F("{0}: не удалось прочитать как видео.", Path.GetFileName(path)), Level.Warn); unreadable++; continue; }
             var recording = new Recording
             {
                 Path = path, Width = info.Width, Height = info.Height, Fps = info.Fps,
@@ -181,8 +181,9 @@ public sealed class RecordingsView : UserControl
         if (first != null) Session.Select(first);
         Session.Changed();
         // With 3 new files, one of them with lines restored, the notice reads added 3, from the
-        // project file 1, at Ok level; with 0 added it is a Warn.
-        Session.Notify(added == 0 ? Lang.T("Эти записи уже в списке.")
+        // project file 1, at Ok level; with 0 added it is a Warn, and none when the files that
+        // were new could not be read, since each has had its own notice.
+        if (added > 0 || unreadable == 0) Session.Notify(added == 0 ? Lang.T("Эти записи уже в списке.")
             : recalled > 0 ? Lang.F("Добавлено записей: {0}; линии из файла проекта рядом с ними: {1}", added, recalled)
             : Lang.F("Добавлено записей: {0}", added), added > 0 ? Level.Ok : Level.Warn);
     }
