@@ -159,8 +159,8 @@ public sealed class RecordingsView : UserControl
         foreach (var path in paths)
         {
             // A path already in the library is skipped silently and counts toward neither total,
-            // so adding the same folder twice adds nothing and ends with the "already in the list"
-            // notice.
+            // so adding the same folder of readable videos twice adds nothing and ends with the
+            // "already in the list" notice.
             if (Session.Library.Find(path) != null) continue;
             var info = await Ffmpeg.ProbeAsync(path);
             if (info == null) { Session.Notify(Lang.F("{0}: не удалось прочитать как видео.", Path.GetFileName(path)), Level.Warn); unreadable++; continue; }
