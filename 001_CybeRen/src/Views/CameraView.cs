@@ -765,12 +765,9 @@ public sealed class CameraView : UserControl
     {
         foreach (Border border in _zones.Children.OfType<Border>())
         {
+            // The detector's name stays beside the coordinates, as the zone's row shows it.
             if (border.Tag is (Zone zone, TextBlock geometry))
-            {
-                // The detector's name stays beside the coordinates, as the zone's row shows it.
-                string coords = $"{zone.X1},{zone.Y1} – {zone.X2},{zone.Y2}";
-                geometry.Text = zone.Model.Length > 0 ? Lang.F("{0} · детектор {1}", coords, System.IO.Path.GetFileNameWithoutExtension(zone.Model)) : coords;
-            }
+                geometry.Text = Geometry(zone);
         }
         foreach (Action sync in _arrows) sync();
     }
@@ -981,6 +978,13 @@ public sealed class CameraView : UserControl
         return row;
     }
 
+    // Границы зоны, а у зоны со своим детектором — и его имя
+    private static string Geometry(Zone zone)
+    {
+        string coords = $"{zone.X1},{zone.Y1} – {zone.X2},{zone.Y2}";
+        return zone.Model.Length > 0 ? Lang.F("{0} · детектор {1}", coords, System.IO.Path.GetFileNameWithoutExtension(zone.Model)) : coords;
+    }
+
     private Border ZoneRow(Zone zone)
     {
         Ellipse dot = Ui.Dot("ZoneInk", 10);
@@ -1003,9 +1007,7 @@ public sealed class CameraView : UserControl
         scale.Changed += value => { zone.Scale = int.Parse(value); Touch(); _canvas.InvalidateVisual(); };
         scale.Panel.VerticalAlignment = VerticalAlignment.Center;
 
-        // у зоны со своим детектором — и его имя
-        string coords = $"{zone.X1},{zone.Y1} – {zone.X2},{zone.Y2}";
-        TextBlock geometry = Ui.Text(zone.Model.Length > 0 ? Lang.F("{0} · детектор {1}", coords, System.IO.Path.GetFileNameWithoutExtension(zone.Model)) : coords, "caption");
+        TextBlock geometry = Ui.Text(Geometry(zone), "caption");
 
         Button delete = Ui.IconBtn("x", () =>
         {
