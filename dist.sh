@@ -4,10 +4,10 @@
 set -e
 cd "$(dirname "$0")"
 rm -rf dist
-dotnet build 002_part/src/Start.csproj -c Release -o dist/.start
+dotnet build src/Start/Start.csproj -c Release -o dist/.start
 cp dist/.start/Start.exe dist/.start/Start.exe.config dist/
 rm -rf dist/.start
-dotnet publish 001_CybeRen/src/CybeRen.csproj -c Release -o dist/App
+dotnet publish src/CybeRen/CybeRen.csproj -c Release -o dist/App
 [ -f dist/App/CybeRen.exe ] || cp dist/App/CybeRen dist/App/CybeRen.exe
 cp -R stubs/. dist/
 mkdir -p dist/tests

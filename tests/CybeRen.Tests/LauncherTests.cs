@@ -10,7 +10,7 @@ public class LauncherTests
     public void SelfTestAndStart()
     {
         var start = new[] { "Debug", "Release" }
-            .Select(c => Path.Combine(TestRoot.Repo, "002_part", "src", "bin", c, "net48", "Start.exe"))
+            .Select(c => Path.Combine(TestRoot.Repo, "src", "Start", "bin", c, "net48", "Start.exe"))
             .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).First();
         var root = Directory.CreateTempSubdirectory("cyberen-start").FullName;
         File.Copy(start, Path.Combine(root, "Start.exe"));

@@ -68,7 +68,7 @@ public static class TestRoot
     static string FindRepo()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, "001_CybeRen"))) return dir.FullName;
+            if (Directory.Exists(Path.Combine(dir.FullName, "src", "CybeRen"))) return dir.FullName;
         throw new DirectoryNotFoundException("repository root");
     }
 }
