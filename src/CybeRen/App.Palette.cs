@@ -1,11 +1,5 @@
 using System;
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Data.Core;
-using Avalonia.Data.Core.Plugins;
-using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace CybeRen;

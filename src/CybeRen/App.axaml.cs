@@ -3,14 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Avalonia.Themes.Fluent;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Platform;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using CybeRen;
 
 namespace CybeRen;
 

@@ -10,27 +10,27 @@ using Avalonia.Styling;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
-using static CybeRen.Views.PixelGrid;
+using CybeRen.Views;
 
 namespace CybeRen
 {
     public partial class App : Application
     {
         const int TipDelay = 1200;
-        const double TipBigArea = 120;
-        // Сколько экрана занимает тачка.
+        const double TipTallControl = 120;
+        // Сколько места на экране нужно подсказке.
         const double TipRoom = 340;
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);
             AddResources();
 
-            // Задержка тачек.
+            // Задержка подсказок.
             ToolTip.TipProperty.Changed.AddClassHandler<Control>((control, _) =>
             {
                 control.SetValue(ToolTip.ShowDelayProperty, TipDelay);
-                // Межзатек - пауза между показом двух соседних тачек.
-                // Лишнее. Обнуляем межзатек.
+                // Пауза между показом подсказок двух соседних элементов.
+                // Лишняя. Обнуляем её.
                 control.SetValue(ToolTip.BetweenShowDelayProperty, 0);
                 // Remove before adding so that repeated tip changes leave only one handler on the
                 // control.
@@ -40,18 +40,14 @@ namespace CybeRen
 
             Control.LoadedEvent.AddClassHandler<Ellipse>((dot, _) =>
             {
-                object resource;
-                IBrush brush;
-
-                // Звездочек ищут по имени узла.
-                var holster = dot.Parent;
+                // Точку ищут по имени её родителя.
+                var parent = dot.Parent;
                 // Only an ellipse whose direct parent is that named presenter is tinted.
-                if (holster is ContentControl && holster.Name == "PART_ToggleIconPresenter")
+                if (parent is ContentControl && parent.Name == "PART_ToggleIconPresenter")
                 {
-                    if (Current?.TryGetResource("Tangerine", Current.ActualThemeVariant, out resource) == true)
+                    if (Current?.TryGetResource("Tangerine", Current.ActualThemeVariant, out var resource) == true)
                     {
-                        brush = resource as IBrush;
-                        if (brush != null)
+                        if (resource is IBrush brush)
                         {
                             dot.Fill = brush;
                         }
@@ -67,10 +63,10 @@ namespace CybeRen
             if (topLevel == null) 
                 return;
             Screen screen = topLevel.Screens?.ScreenFromVisual(control);
-            // Обычная тачка по умолчанию.
-            if (screen == null || control.Bounds.Height > TipBigArea)
+            // Обычное размещение подсказки по умолчанию.
+            if (screen == null || control.Bounds.Height > TipTallControl)
             {
-                // Стоковая тачка снова работает.
+                // Стандартное размещение снова работает.
                 control.ClearValue(ToolTip.PlacementProperty);
                 control.ClearValue(ToolTip.VerticalOffsetProperty);
                 return;
@@ -85,9 +81,9 @@ namespace CybeRen
             // Prefer below when it has the full room; otherwise go below only if above is also
             // short and below has at least as much. With scaling 1.5, room is 510 px: below 300
             // and above 200 gives Bottom, while below 300 and above 700 gives Top.
-            bool over = below >= room || (above < room && below >= above);
-            control.SetValue(ToolTip.PlacementProperty, over ? PlacementMode.Bottom : PlacementMode.Top);
-            control.SetValue(ToolTip.VerticalOffsetProperty, over ? +offset : -offset);
+            bool placeBelow = below >= room || (above < room && below >= above);
+            control.SetValue(ToolTip.PlacementProperty, placeBelow ? PlacementMode.Bottom : PlacementMode.Top);
+            control.SetValue(ToolTip.VerticalOffsetProperty, placeBelow ? +offset : -offset);
         }
 
         public override void OnFrameworkInitializationCompleted()
@@ -120,7 +116,7 @@ namespace CybeRen
             // Sizes are always rebuilt from the table, so repeated calls never stack.
             foreach (var (key, value) in FontSizes)
                 Application.Current.Resources[key] = value + delta;
-            Apply(Scale);
+            PixelGrid.Apply(PixelGrid.Scale);
         }
 
         // Выбираем тему.

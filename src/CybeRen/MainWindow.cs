@@ -65,7 +65,7 @@ public sealed class MainWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FitToScreen();
 
-        // Без «полупикселей»: линии по границам пикселей весь интерфейс
+        // Без «полупикселей»: линии ложатся по границам пикселей, иначе весь интерфейс
         // выглядит нечётко, а при растягивании окна начинает плыть.
         PixelGrid.Apply(RenderScaling);
         // The pixel grid is re-applied when the window moves to a monitor with different scaling;
@@ -159,7 +159,7 @@ public sealed class MainWindow : Window
                 // Разделитель идёт только ПЕРЕД каждой кнопкой, кроме первой: так
                 // полоса делится на участки по одному на кнопку, не больше.
                 var separator = new Border();
-                separator.Classes.Add("vsep2");
+                separator.Classes.Add("vsep");
                 Grid.SetColumn(separator, menu.ColumnDefinitions.Count);
                 menu.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
                 menu.Children.Add(separator);
@@ -190,7 +190,7 @@ public sealed class MainWindow : Window
         foreach (var chips in new[] { language.Panel, theme.Panel, size.Panel })
             chips.VerticalAlignment = VerticalAlignment.Center;
         var options = Piece(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(6, 0, 2, 0), Children = { language.Panel, new Border { Classes = { "vsep2" }, Margin = new Thickness(2, 0, 6, 0) }, theme.Panel, size.Panel } });
+            Margin = new Thickness(6, 0, 2, 0), Children = { language.Panel, new Border { Classes = { "vsep" }, Margin = new Thickness(2, 0, 6, 0) }, theme.Panel, size.Panel } });
 
         var bar = new Grid { Margin = new Thickness(10, 8) };
         bar.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
@@ -215,7 +215,7 @@ public sealed class MainWindow : Window
         // Журнал — полоса над нижней панелью; скрытый журнал не занимает места.
         var journalPanel = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         _journalScroll.Content = _journal;
-        _journalScroll.VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto;
+        _journalScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         var copyJournal = Ui.Btn("КОПИРОВАТЬ", () => _ = CopyJournalAsync(), "small",
             "Копирует журнал в буфер обмена.");
         var clearJournal = Ui.Btn("ОЧИСТИТЬ", () => _journal.Children.Clear(), "small",
@@ -374,7 +374,6 @@ public sealed class MainWindow : Window
         Session.BusyChanged += () =>
         {
             _busy.IsVisible = Session.Busy;
-            _busyText.Text = Session.BusyText;
             ApplyProgress();
             ApplyState();
         };
@@ -459,9 +458,9 @@ public sealed class MainWindow : Window
             // WorkingArea is in physical pixels while Width and Height are in device-independent
             // units, so it is divided by the scaling. A 1366×728 area at scaling 1.25 gives at
             // most 1092.8×582.4. A non-positive scaling is treated as 1.
-            var dpi = screen.Scaling > 0 ? screen.Scaling : 1;
-            Width = Math.Min(Width, area.Width / dpi);
-            Height = Math.Min(Height, area.Height / dpi);
+            var scaling = screen.Scaling > 0 ? screen.Scaling : 1;
+            Width = Math.Min(Width, area.Width / scaling);
+            Height = Math.Min(Height, area.Height / scaling);
             // The minimums are lowered along with the size; otherwise MinWidth 1100 would force
             // the window back past the screen edge.
             MinWidth = Math.Min(MinWidth, Width);
