@@ -28,7 +28,7 @@ public static class Session
     public static Library Library { get; } = Library.Load();
 
     /// <summary>
-    /// Окно-владелец: всё диалоги — выбор папки, зума, списка камер — открываются
+    /// Окно-владелец: все диалоги — выбор папки, зума, списка камер — открываются
     /// над ним. Задаётся главным окном при запуске; до этого null.
     /// </summary>
     public static Window? Owner { get; set; }
@@ -44,13 +44,13 @@ public static class Session
     {
         // Runs the action at once when already on the UI thread, so callers there see its effects
         // before this call returns; from other threads it is queued and runs later.
-        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+        if (Dispatcher.UIThread.CheckAccess())
         {
             action();
         }
         else
         {
-            Avalonia.Threading.Dispatcher.UIThread.Post(action);
+            Dispatcher.UIThread.Post(action);
         }
     }
 
@@ -280,7 +280,7 @@ public static class Session
     public static MachineInfo? Machine { get; private set; }
 
     /// <summary>Запоминает справку о машине.</summary>
-    public static void TakeMachine(MachineInfo machine)
+    public static void TakeMachine(MachineInfo? machine)
     {
         if (machine == null)
         {
@@ -379,7 +379,7 @@ public static class Session
     public static Task CountQueueAsync() => CountAsync(null);
 
     /// <summary>
-    /// Count the given recordings one after another: one run per recording, cameras inside. With
+    /// Count the given recordings, up to AtOnce() at a time: one run per recording, cameras inside. With
     /// <paramref name="onlyFirstSeconds"/> the run is a trial — a few seconds of footage, no index,
     /// written to the state root and left there (this is a check of the lines, not work to save).
     /// </summary>
@@ -398,7 +398,7 @@ public static class Session
         bool trial = onlyFirstSeconds != null;
         bool ok = await RunAsync(Lang.T("Счёт"), async (progress, cancel) =>
         {
-            UI(CybeRen.Core.Awake.Hold);
+            UI(Awake.Hold);
             if (!trial && Settings.Device == "auto" && AutoBackend.Length == 0)
             {
                 await AskEngineAsync();
@@ -447,11 +447,11 @@ public static class Session
                         // Line edits must be saved on the UI thread before the engine reads the
                         // lines file; a failed save counts as a failure rather than a skip, since
                         // counting stale lines would give wrong totals.
-                        var save = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => SaveEdits?.Invoke(r));
+                        var unsaved = await Dispatcher.UIThread.InvokeAsync(() => SaveEdits?.Invoke(r));
 
-                        if (save != null)
+                        if (unsaved != null)
                         {
-                            Notify(Lang.F("{0}: правки линий не сохранены ({1}) — запись не посчитана.", r.Name, Lang.T(save.Problem)), Level.Bad);
+                            Notify(Lang.F("{0}: правки линий не сохранены ({1}) — запись не посчитана.", r.Name, Lang.T(unsaved.Problem)), Level.Bad);
                             failed++;
                         }
                         else if (!r.Placed)
@@ -485,11 +485,11 @@ public static class Session
                                 // those still counting, divided by the current queue size. With 2
                                 // finished, shares 0.5 and 0.25 running and 6 in all, it is (2 +
                                 // 0.75) / 6 ≈ 46%.
-                                double share1 = all > 0
+                                double overall = all > 0
                                     ? Math.Min(1, (finished + shares.Where(s => _counting.Contains(s.Key)).Sum(s => s.Value)) / all)
                                     : -1;
                                 progress(Lang.F("Счёт, записей разом {0}: готово {1} из {2} — {3}",
-                                    _counting.Count, finished, all, Math.Max(0, share1).ToString("P0")), share1);
+                                    _counting.Count, finished, all, Math.Max(0, overall).ToString("P0")), overall);
                             }
                             running.Add(CountOneAsync(r, onlyFirstSeconds, tell, cancel));
 
@@ -519,7 +519,7 @@ public static class Session
                 // recording stays shown as counting.
                 _counting.Clear();
                 _counts.Clear();
-                UI(CybeRen.Core.Awake.Release);
+                UI(Awake.Release);
             }
         });
 
@@ -547,7 +547,7 @@ public static class Session
         };
         if (!full)
         {
-            args.AddRange(["--end", onlyFirstSeconds!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), "--snapshot-every", "10"]);
+            args.AddRange(["--end", onlyFirstSeconds!.Value.ToString(CultureInfo.InvariantCulture), "--snapshot-every", "10"]);
         }
         string? classesModel = Paths.ClassesModel(Settings.ClassesModel);
         if (classesModel != null)
@@ -557,7 +557,7 @@ public static class Session
 
         string backend = "";
         int workers = 0;
-        bool said = false;
+        bool doneSeen = false;
         string? refusal = null;
         // Движок дочитал запись не до конца: сколько кадров прочитано и сколько ожидалось.
         (long Read, long Expected)? shortRead = null;
@@ -619,7 +619,7 @@ public static class Session
                         workers = e.TryGetProperty("workers", out var w) ? w.GetInt32() : 0;
                         break;
                     case "done":
-                        said = true;
+                        doneSeen = true;
                         if (e.TryGetProperty("short", out var sr) && sr.ValueKind == JsonValueKind.Object)
                         {
                             shortRead = (sr.GetProperty("read").GetInt64(),
@@ -662,7 +662,7 @@ public static class Session
             }
             // A zero exit code alone is not trusted: without a done event and a summary file the
             // run is treated as failed and its folder is removed below.
-            if (!said || !File.Exists(Path.Combine(output, "summary.json")))
+            if (!doneSeen || !File.Exists(Path.Combine(output, "summary.json")))
             {
                 throw new InvalidOperationException(Lang.T("движок завершился, не сообщив итога"));
             }

@@ -13,7 +13,7 @@ namespace CybeRen.Core;
 /// </summary>
 public static class Keepsake
 {
-    const string FileName = "cyberen.json";
+    public const string FileName = "cyberen.json";
 
     /// <summary>How much of each end of the file the fingerprint reads.</summary>
     const int Piece = 1 << 20;

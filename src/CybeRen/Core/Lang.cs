@@ -136,7 +136,7 @@ public static class Lang
         // Translate against the Russian source. Once the English result has been
         // written back, the property reports it, and feeding that straight back
         // in would retranslate our own output.
-        var source = table.TryGetValue(property, out var fix) && fix.Shown == current ? fix.Source : current;
+        var source = table.TryGetValue(property, out var earlier) && earlier.Shown == current ? earlier.Source : current;
         // A property not seen before and holding no Cyrillic is left alone.
         if (!table.ContainsKey(property) && !source.Any(IsCyrillic)) return null;
         var translated = T(source);

@@ -48,7 +48,7 @@ public sealed class Recording
 
     public List<Run> Runs()
     {
-                var runs = new List<Run>();
+        var runs = new List<Run>();
         if (!Directory.Exists(RunsFolder)) return runs;
 
         // Output used to sit flat in the recording's folder: adopt that tree as one run.
@@ -67,7 +67,7 @@ public sealed class Recording
         runs.Sort((a, b) => b.Summary.When != a.Summary.When
             ? b.Summary.When.CompareTo(a.Summary.When)
             : string.CompareOrdinal(b.Folder, a.Folder));
-                return runs;
+        return runs;
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public sealed class Library
     static readonly JsonSerializerOptions Options = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public List<Recording> Items { get; set; } = new();
-    static string File_ => System.IO.Path.Combine(Paths.Config, "recordings.json");
+    static string FilePath => System.IO.Path.Combine(Paths.Config, "recordings.json");
 
     /// <summary>Video file patterns, one list for every caller.</summary>
     public static readonly string[] VideoPatterns = { "*.avi", "*.mp4", "*.mov", "*.mkv", "*.mts", "*.m2ts", "*.mpg", "*.wmv", "*.ts", "*.webm" };
@@ -129,7 +129,7 @@ public sealed class Library
     {
         // A missing, unreadable or null file yields an empty library, and the error is not
         // reported.
-        try { if (File.Exists(File_)) return JsonSerializer.Deserialize<Library>(File.ReadAllText(File_)) ?? new(); }
+        try { if (File.Exists(FilePath)) return JsonSerializer.Deserialize<Library>(File.ReadAllText(FilePath)) ?? new(); }
         catch { }
         return new();
     }
@@ -137,7 +137,7 @@ public sealed class Library
     public void Save()
     {
         // A failed save is logged, not thrown, and the in-memory list is left as it is.
-        try { SafeFile.WriteAllText(File_, JsonSerializer.Serialize(this, Options)); }
+        try { SafeFile.WriteAllText(FilePath, JsonSerializer.Serialize(this, Options)); }
         catch (Exception ex) { Log.Warn("recordings: " + ex.Message); }
     }
 

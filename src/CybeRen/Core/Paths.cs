@@ -1,6 +1,6 @@
 namespace CybeRen.Core;
 
-/// <summary>Locations, measured from the executable so the card runs from any
+/// <summary>Locations, measured from the executable so the program runs from any
 /// folder. The folder holding the code and the folder holding your work are
 /// kept apart. Set BRITEREL_TRAFFIC_ROOT and BRITEREL_TRAFFIC_DATA to relocate
 /// either one.</summary>
@@ -118,7 +118,7 @@ public static class Paths
     public static string Python     => Path.Combine(Root, "runtime", "python.exe");
     public static string EngineMain => Path.Combine(Root, "system_core", "main.py");
 
-    /// <summary>Where an installer shipped with this card is expected to be.</summary>
+    /// <summary>Where an installer shipped with this program is expected to be.</summary>
     public static string Install(string name) => Path.Combine(Root, "install", name);
 
     /// <summary>Where the installer puts ffmpeg.</summary>
@@ -189,7 +189,7 @@ public static class Paths
         return null;
     }
 
-    /// <summary>A shipped default, resolved from where the card itself lives.</summary>
+    /// <summary>A shipped default, resolved from where the program itself lives.</summary>
     public static string Data(string name) => Path.Combine(App, "config", name);
 
     private static string Ensure(string dir)

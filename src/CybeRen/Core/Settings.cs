@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace CybeRen.Core;
 
-/// <summary>What the card remembers between launches. Plain JSON, so it can
+/// <summary>What the program remembers between launches. Plain JSON, so it can
 /// be deleted to start over.</summary>
 public sealed class Settings
 {
@@ -78,7 +78,7 @@ public sealed class Settings
     /// <summary>
     /// The path is worked out on every access and always points into Home, never the work folder.
     /// </summary>
-    private static string File_ => Paths.SettingsFile;
+    private static string FilePath => Paths.SettingsFile;
 
     public static Settings Load()
     {
@@ -86,8 +86,8 @@ public sealed class Settings
         {
             // Keys missing from the file keep the defaults above. A file holding only null also
             // gives fresh defaults.
-            return File.Exists(File_)
-                ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(File_)) ?? new Settings()
+            return File.Exists(FilePath)
+                ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings()
                 : new Settings();
         }
         catch { return new Settings(); }   // corrupt settings must never block startup
@@ -101,7 +101,7 @@ public sealed class Settings
     {
         // A failed save is only logged, so the choice lasts until exit and is lost at the next
         // launch.
-        try { SafeFile.WriteAllText(File_, JsonSerializer.Serialize(this, Options)); }
+        try { SafeFile.WriteAllText(FilePath, JsonSerializer.Serialize(this, Options)); }
         catch (Exception ex) { Log.Warn("settings: " + ex.Message); }
     }
 }
