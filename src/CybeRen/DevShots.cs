@@ -129,7 +129,6 @@ public static class DevShots
                 // delays of 400, 400 and 1000 the line reads "3 tooltips, delay ms: 400, 1000".
                 var delays = window.GetVisualDescendants().OfType<Control>().Where(c => ToolTip.GetTip(c) != null).Select(ToolTip.GetShowDelay).ToList();
                 tips.AppendLine($"{id}-{l}-{t}{(journal ? "-journal" : "")}: {delays.Count} tooltips, delay ms: {string.Join(", ", delays.Distinct().OrderBy(d => d))}");
-                tipped = null;
             }
         }
         File.WriteAllText(Path.Combine(Dir, "tips.txt"), tips.ToString());
@@ -140,17 +139,17 @@ public static class DevShots
     /// <summary>Moving the work folder: a folder takes its lines and results with it, and the settings name where the folder is. Runs in a scratch folder and puts the real choice back where it found it.</summary>
     private static async Task WorkScenario(MainWindow window, StringBuilder report)
     {
-        string settings = Core.Paths.SettingsFile;
+        string settings = Paths.SettingsFile;
         string before = Session.Settings.WorkFolder, recordingsBefore = Session.Settings.RecordingsFolder;
-        string home = Core.Paths.DataRoot;
+        string home = Paths.DataRoot;
         // This reads WorkFolder from the settings file on disk, not from Session.Settings, so it
         // shows what was actually saved. A missing file or missing key gives "".
-        string chosenIn() => File.Exists(settings) ? JsonNode.Parse(File.ReadAllText(settings))?["WorkFolder"]?.GetValue<string>() ?? "" : "";
-        string start = Names();
-        report.AppendLine($"work: at the start {home} (apart from the program: {Core.Paths.WorkApart}), {start}");
+        string savedWorkFolder() => File.Exists(settings) ? JsonNode.Parse(File.ReadAllText(settings))?["WorkFolder"]?.GetValue<string>() ?? "" : "";
+        string start = ListState();
+        report.AppendLine($"work: at the start {home} (apart from the program: {Paths.WorkApart}), {start}");
 
         // An empty folder is chosen first; the settings stay with the program.
-        string scratch = Path.Combine(Core.Paths.Home, "._runtime", "work-check"), empty = Path.Combine(scratch, "empty"), own = Path.Combine(scratch, "with a list");
+        string scratch = Path.Combine(Paths.Home, "._runtime", "work-check"), empty = Path.Combine(scratch, "empty"), own = Path.Combine(scratch, "with a list");
         if (Directory.Exists(scratch)) Directory.Delete(scratch, true);
         try
         {
@@ -158,11 +157,11 @@ public static class DevShots
             await Task.Delay(600);
             bool done = Session.SetWorkFolder(empty);
             await Task.Delay(600);
-            report.AppendLine($"work: to an empty folder -> done {done}, {Names()}; settings name it: {string.Equals(chosenIn(), empty, StringComparison.OrdinalIgnoreCase)}");
+            report.AppendLine($"work: to an empty folder -> done {done}, {ListState()}; settings name it: {string.Equals(savedWorkFolder(), empty, StringComparison.OrdinalIgnoreCase)}");
             // All five paths must begin with the new folder. The test is a case-insensitive prefix
             // match.
-            report.AppendLine($"work: lines, results, manual counts, journal under it: {new[] { Core.Paths.Cameras, Core.Paths.Output, Core.Paths.Reference, Core.Paths.Logs, Core.Paths.State }.All(p => p.StartsWith(empty, StringComparison.OrdinalIgnoreCase))}");
-            report.AppendLine($"work: the settings stay with the program: {string.Equals(Path.GetDirectoryName(settings), Path.Combine(Core.Paths.Home, "config"), StringComparison.OrdinalIgnoreCase)}");
+            report.AppendLine($"work: lines, results, manual counts, journal under it: {new[] { Paths.Cameras, Paths.Output, Paths.Reference, Paths.Logs, Paths.State }.All(p => p.StartsWith(empty, StringComparison.OrdinalIgnoreCase))}");
+            report.AppendLine($"work: the settings stay with the program: {string.Equals(Path.GetDirectoryName(settings), Path.Combine(Paths.Home, "config"), StringComparison.OrdinalIgnoreCase)}");
             Save(window, Path.Combine(Dir, "scenario-work-empty.png"));
 
             // A folder that holds a list is taken as it is, with its lines and results under it.
@@ -177,7 +176,7 @@ public static class DevShots
             // FirstOrDefault expects the list to hold only the one recording written above. It is
             // null if the switch failed, and the report then shows blanks.
             Recording? brought = Session.Library.Items.FirstOrDefault();
-            report.AppendLine($"work: to a folder with a list -> done {done}, {Names()}; its lines file is under it: {brought?.LinesFile.StartsWith(own, StringComparison.OrdinalIgnoreCase)}, its results would go under it: {brought?.RunsFolder.StartsWith(own, StringComparison.OrdinalIgnoreCase)}");
+            report.AppendLine($"work: to a folder with a list -> done {done}, {ListState()}; its lines file is under it: {brought?.LinesFile.StartsWith(own, StringComparison.OrdinalIgnoreCase)}, its results would go under it: {brought?.RunsFolder.StartsWith(own, StringComparison.OrdinalIgnoreCase)}");
 
             // A recording the list remembers but that is no longer there is found again in the recordings folder; a name borne by two files is found nowhere.
             string videos = Path.Combine(scratch, "videos");
@@ -196,7 +195,7 @@ public static class DevShots
             File.WriteAllText(Path.Combine(videos, "day 1", "twin.avi"), "another");
             Session.Library.Items.Add(new Recording { Path = "X:\\nowhere\\twin.avi", Id = "twin", Width = 640, Height = 480 });
             report.AppendLine($"work: a name borne by two files, no fingerprint -> found {Session.Library.Relocate(videos)} (must be 0)");
-            // The twin is taken back out so it does not count in the later Names.
+            // The twin is taken back out so it does not count in the later ListState.
             Session.Library.Items.RemoveAll(r => r.Id == "twin");
 
             window.Go("recordings");
@@ -213,10 +212,10 @@ public static class DevShots
             Session.Settings.Save();
             bool done = Session.SetWorkFolder(before);
             await Task.Delay(600);
-            string end = Names();
-            // end == start compares the counts and the current name given by Names, not the
+            string end = ListState();
+            // end == start compares the counts and the current name given by ListState, not the
             // recordings themselves.
-            report.AppendLine($"work: back -> done {done}, {Core.Paths.DataRoot}, {end}; the same as at the start: {end == start && string.Equals(Core.Paths.DataRoot, home, StringComparison.OrdinalIgnoreCase)}; settings name it: {string.Equals(chosenIn(), before, StringComparison.OrdinalIgnoreCase)}");
+            report.AppendLine($"work: back -> done {done}, {Paths.DataRoot}, {end}; the same as at the start: {end == start && string.Equals(Paths.DataRoot, home, StringComparison.OrdinalIgnoreCase)}; settings name it: {string.Equals(savedWorkFolder(), before, StringComparison.OrdinalIgnoreCase)}");
             window.Go("settings");
             await Task.Delay(600);
             Save(window, Path.Combine(Dir, "scenario-work-settings.png"));
@@ -231,7 +230,7 @@ public static class DevShots
     }
 
     /// <summary>The recordings, the placed ones, the counted ones and the current one.</summary>
-    private static string Names() => $"recordings {Session.Library.Items.Count}, placed {Session.Library.Items.Count(r => r.Placed)}, counted {Session.Library.Items.Count(r => r.Counted)}, current {Session.Current?.Name ?? "none"}";
+    private static string ListState() => $"recordings {Session.Library.Items.Count}, placed {Session.Library.Items.Count(r => r.Placed)}, counted {Session.Library.Items.Count(r => r.Counted)}, current {Session.Current?.Name ?? "none"}";
 
     /// <summary>Camera page: draws a line, a gate and a zone, stretches and moves the line, discards the edits and hovers over a line - reporting what the window shows at each step.</summary>
     private static async Task CameraScenario(MainWindow window, StringBuilder report)
@@ -255,8 +254,8 @@ public static class DevShots
         var camera = view.Camera;
         if (camera == null) { report.AppendLine("camera: no camera loaded"); return; }
         // The counts before drawing are kept so the report can show how many the drawing added.
-        int lines = camera.Lines.Count, zones = camera.Zones.Count;
-        report.AppendLine($"camera: loaded {camera.Id}, lines {lines}, zones {zones}, dirty {view.Dirty}");
+        int linesBefore = camera.Lines.Count, zonesBefore = camera.Zones.Count;
+        report.AppendLine($"camera: loaded {camera.Id}, lines {linesBefore}, zones {zonesBefore}, dirty {view.Dirty}");
 
         // A line, a gate, a zone, drawn by a cursor track.
         Drag("line", (60, 420), (300, 400));
@@ -268,7 +267,7 @@ public static class DevShots
         var line = camera.Lines[^2];
         var gate = camera.Lines[^1];
         var zone = camera.Zones[^1];
-        report.AppendLine($"camera: after drawing lines {camera.Lines.Count} (+{camera.Lines.Count - lines}), zones {camera.Zones.Count} (+{camera.Zones.Count - zones}), dirty {view.Dirty}");
+        report.AppendLine($"camera: after drawing lines {camera.Lines.Count} (+{camera.Lines.Count - linesBefore}), zones {camera.Zones.Count} (+{camera.Zones.Count - zonesBefore}), dirty {view.Dirty}");
         report.AppendLine($"camera: line {line.Id} ({line.X1:0},{line.Y1:0})-({line.X2:0},{line.Y2:0}) pos={line.Pos} neg={line.Neg} zone={line.Zone} gate={line.Gate}");
         report.AppendLine($"camera: gate {gate.Id} branch={gate.Branch} gate={gate.Gate} ({gate.X1:0},{gate.Y1:0})-({gate.X2:0},{gate.Y2:0})");
         // A zone stored as 20,20-245,150 with Scale 2 reports as enlarged 450x260.
@@ -331,8 +330,8 @@ public static class DevShots
             ? $"count: last progress frame {last.Frame}/{last.Frames}, rate {last.Rate}, backend {last.Backend}, workers {last.Workers}, counts {string.Join(" ", last.Counts.Select(c => c.Key + "=" + c.Value))}"
             : "count: no progress came");
         // What is left in the trial folder of the recording is listed.
-        var stash = Path.Combine(Core.Paths.State, "trial", recording.Stem);
-        report.AppendLine($"count: trial folder has {(Directory.Exists(stash) ? string.Join(", ", Directory.GetFiles(stash).Select(Path.GetFileName)) : "nothing")}");
+        var trialFolder = Path.Combine(Paths.State, "trial", recording.Stem);
+        report.AppendLine($"count: trial folder has {(Directory.Exists(trialFolder) ? string.Join(", ", Directory.GetFiles(trialFolder).Select(Path.GetFileName)) : "nothing")}");
         await Task.Delay(500);
         Save(window, Path.Combine(Dir, "scenario-count-done.png"));
     }
@@ -438,7 +437,7 @@ public static class DevShots
         line.X1 = 333; line.Pos = ""; line.Neg = "";
         panel.Touched();
         await Session.CountAsync(new[] { a });
-        report.AppendLine($"guard 01 {Yes(a.Runs().Count == 0 && panel.Dirty)}: a count asked for with lines that cannot be saved: runs of {a.Name} {a.Runs().Count} (must be 0), the file still holds X1={LineX(a.LinesFile):0}, the editor is dirty {panel.Dirty}");
+        report.AppendLine($"guard 01 {Verdict(a.Runs().Count == 0 && panel.Dirty)}: a count asked for with lines that cannot be saved: runs of {a.Name} {a.Runs().Count} (must be 0), the file still holds X1={LineX(a.LinesFile):0}, the editor is dirty {panel.Dirty}");
 
         // Another recording chosen with such lines, "save" answered: the open recording stays.
         Dialogs.Answer = _ => true;
@@ -446,7 +445,7 @@ public static class DevShots
         await Task.Delay(1500);
         Dialogs.Answer = null;
         bool heldWithLinesUnsaved = ReferenceEquals(panel.Recording, a) && ReferenceEquals(Session.Current, a) && panel.Dirty && panel.Camera != null && panel.Camera.Lines[0].X1 == 333;
-        report.AppendLine($"guard 05 {Yes(heldWithLinesUnsaved)}: another recording chosen with lines that cannot be saved, \"save\" answered: the open recording is {panel.Recording?.Name} (must be {a.Name}), the list is on {Session.Current?.Name}, the editor is dirty {panel.Dirty}, its first line is at X1={(panel.Camera != null ? panel.Camera.Lines[0].X1 : -1):0} (must be 333)");
+        report.AppendLine($"guard 05 {Verdict(heldWithLinesUnsaved)}: another recording chosen with lines that cannot be saved, \"save\" answered: the open recording is {panel.Recording?.Name} (must be {a.Name}), the list is on {Session.Current?.Name}, the editor is dirty {panel.Dirty}, its first line is at X1={(panel.Camera != null ? panel.Camera.Lines[0].X1 : -1):0} (must be 333)");
         // If the switch to b went through, a is selected again and the line re-read, because the
         // editor then holds a reloaded document.
         if (!heldWithLinesUnsaved) { Session.Select(a); await Task.Delay(2500); line = panel.Camera!.Lines[0]; }
@@ -460,43 +459,43 @@ public static class DevShots
             // Each entry of "cases" has "name", "camera" (a lines document) and "problem". A
             // missing "problem" reads as null, which stands for no problem and must match a null
             // Item1 from Broken().
-            var placementCases = JsonNode.Parse(File.ReadAllText(Path.Combine(Core.Paths.Root, "tests", "placement_cases.json")))!["cases"]!.AsArray();
+            var placementCases = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.Root, "tests", "placement_cases.json")))!["cases"]!.AsArray();
             var placementWrong = new List<string>();
-            string caseFile = Path.Combine(Core.Paths.State, "placement-case.json");
-            foreach (var mark in placementCases)
+            string caseFile = Path.Combine(Paths.State, "placement-case.json");
+            foreach (var placementCase in placementCases)
             {
                 // Every case goes through the same scratch file under State, which is removed
                 // after the loop.
-                File.WriteAllText(caseFile, mark!["camera"]!.ToJsonString());
-                string? expected = (string?)mark["problem"];
+                File.WriteAllText(caseFile, placementCase!["camera"]!.ToJsonString());
+                string? expected = (string?)placementCase["problem"];
                 string? met;
                 try { met = Camera.Load(caseFile).Broken()?.Item1; }
                 catch (Exception x) { met = "cannot be read: " + x.Message; }
                 if (met != expected)
-                    placementWrong.Add($"\"{(string)mark["name"]!}\": the window says {met ?? "nothing"}, the table {expected ?? "nothing"}");
+                    placementWrong.Add($"\"{(string)placementCase["name"]!}\": the window says {met ?? "nothing"}, the table {expected ?? "nothing"}");
             }
             File.Delete(caseFile);
             // This passes only if the table has cases and every one matched.
-            report.AppendLine($"guard rules {Yes(placementWrong.Count == 0 && placementCases.Count > 0)}: {placementCases.Count} lines files of tests\\placement_cases.json through the window's rules, {placementCases.Count - placementWrong.Count} named as the engine's table names them{(placementWrong.Count > 0 ? ": " + string.Join("; ", placementWrong) : "")}");
+            report.AppendLine($"guard rules {Verdict(placementWrong.Count == 0 && placementCases.Count > 0)}: {placementCases.Count} lines files of tests\\placement_cases.json through the window's rules, {placementCases.Count - placementWrong.Count} named as the engine's table names them{(placementWrong.Count > 0 ? ": " + string.Join("; ", placementWrong) : "")}");
         }
         catch (Exception x) { report.AppendLine("guard rules FAIL: " + x.Message); }
 
         // The keepsake copy beside the recordings holds every recording with lines.
-        string keepsakeFile = Path.Combine(Path.GetDirectoryName(a.Path)!, "cyberen.json");
+        string keepsakeFile = Path.Combine(Path.GetDirectoryName(a.Path)!, Keepsake.FileName);
         var keepsake = File.Exists(keepsakeFile) ? JsonNode.Parse(File.ReadAllText(keepsakeFile))?["recordings"]?.AsObject() : null;
-        int saved = items.Count(r => r.Placed);
-        report.AppendLine($"guard keepsake {Yes(keepsake?.ContainsKey(a.Fingerprint) == true && keepsake.Count == saved)}: {Path.GetFileName(keepsakeFile)} beside the recordings {(keepsake == null ? "is MISSING" : $"holds {keepsake.Count} recordings")} (recordings with lines: {saved}); {a.Name} is there by its fingerprint: {keepsake?.ContainsKey(a.Fingerprint) ?? false}");
+        int placedCount = items.Count(r => r.Placed);
+        report.AppendLine($"guard keepsake {Verdict(keepsake?.ContainsKey(a.Fingerprint) == true && keepsake.Count == placedCount)}: {Path.GetFileName(keepsakeFile)} beside the recordings {(keepsake == null ? "is MISSING" : $"holds {keepsake.Count} recordings")} (recordings with lines: {placedCount}); {a.Name} is there by its fingerprint: {keepsake?.ContainsKey(a.Fingerprint) ?? false}");
 
         // With a folder of the user chosen, a save writes the keepsake copy there.
-        string folder = Path.Combine(Core.Paths.State, "keepsake-folder");
+        string folder = Path.Combine(Paths.State, "keepsake-folder");
         Session.Settings.KeepsakeMode = "folder";
         Session.Settings.KeepsakeFolder = folder;
         // Touched marks the editor dirty, so SaveNow has something to write to the chosen folder.
         panel.Touched();
         panel.SaveNow();
-        string placed = Path.Combine(folder, "cyberen.json");
-        bool atChosenFolder = File.Exists(placed) && JsonNode.Parse(File.ReadAllText(placed))?["recordings"]?.AsObject().ContainsKey(a.Fingerprint) == true;
-        report.AppendLine($"guard folder {Yes(atChosenFolder)}: with the folder of the user chosen, a save wrote the lines of {a.Name} into {placed}: {atChosenFolder}");
+        string chosenKeepsakeFile = Path.Combine(folder, Keepsake.FileName);
+        bool atChosenFolder = File.Exists(chosenKeepsakeFile) && JsonNode.Parse(File.ReadAllText(chosenKeepsakeFile))?["recordings"]?.AsObject().ContainsKey(a.Fingerprint) == true;
+        report.AppendLine($"guard folder {Verdict(atChosenFolder)}: with the folder of the user chosen, a save wrote the lines of {a.Name} into {chosenKeepsakeFile}: {atChosenFolder}");
         Session.Settings.KeepsakeMode = "beside";
         Session.Settings.KeepsakeFolder = "";
 
@@ -508,7 +507,7 @@ public static class DevShots
         // 420 is the end that the walk scenario's nudge gave the second recording. A file brought
         // back with its own lines must therefore end there.
         bool recalled = File.Exists(b.LinesFile) && Camera.Load(b.LinesFile).Lines[0].X2 == 420;
-        report.AppendLine($"guard recall {Yes(recalled)}: the lines file of {b.Name} was removed and the recording opened: its own lines are back {recalled}, the first line ends at X2={(File.Exists(b.LinesFile) ? Camera.Load(b.LinesFile).Lines[0].X2 : 0):0} (must be 420)");
+        report.AppendLine($"guard recall {Verdict(recalled)}: the lines file of {b.Name} was removed and the recording opened: its own lines are back {recalled}, the first line ends at X2={(File.Exists(b.LinesFile) ? Camera.Load(b.LinesFile).Lines[0].X2 : 0):0} (must be 420)");
         // If the file was not brought back, its earlier text is written back so the later steps
         // still have it.
         if (!recalled) File.WriteAllText(b.LinesFile, savedLines);
@@ -543,21 +542,21 @@ public static class DevShots
         var runA = a.Runs().FirstOrDefault();
         report.AppendLine(runA != null
             ? countStarted
-                ? $"guard 02 {Yes(LineX(Path.Combine(runA.Folder, "camera.json")) == x0 && LineX(a.LinesFile) == 222)}: the run folder holds X1={LineX(Path.Combine(runA.Folder, "camera.json")):0} (must be {x0:0}, the lines it was counted by), the lines file holds X1={LineX(a.LinesFile):0} (must be 222)"
+                ? $"guard 02 {Verdict(LineX(Path.Combine(runA.Folder, "camera.json")) == x0 && LineX(a.LinesFile) == 222)}: the run folder holds X1={LineX(Path.Combine(runA.Folder, "camera.json")):0} (must be {x0:0}, the lines it was counted by), the lines file holds X1={LineX(a.LinesFile):0} (must be 222)"
                 : "guard 02 FAIL: the count ended before the edit could be made"
             : "guard 02 FAIL: NO run of the first recording");
-        report.AppendLine($"guard 04 {Yes(b.Runs().Count == 0 && c.Runs().Count == 1)}: the mark of {b.Name} was taken off while {a.Name} was counted: runs of {b.Name} {b.Runs().Count} (must be 0), of {c.Name} {c.Runs().Count} (must be 1)");
+        report.AppendLine($"guard 04 {Verdict(b.Runs().Count == 0 && c.Runs().Count == 1)}: the mark of {b.Name} was taken off while {a.Name} was counted: runs of {b.Name} {b.Runs().Count} (must be 0), of {c.Name} {c.Runs().Count} (must be 1)");
         Session.Notice -= note;
         foreach (string text in notices) report.AppendLine("guard notice: " + text);
 
         // An edit left unsaved at the close must still reach the lines file; it is read after the window has closed.
         panel.Camera!.Lines[0].X1 = 444;
         panel.Touched();
-        AfterClose = () => $"guard 03 {Yes(LineX(a.LinesFile) == 444)}: after the window closed the lines file holds X1={LineX(a.LinesFile):0} (must be 444)\n";
+        AfterClose = () => $"guard 03 {Verdict(LineX(a.LinesFile) == 444)}: after the window closed the lines file holds X1={LineX(a.LinesFile):0} (must be 444)\n";
     }
 
     /// <summary>OK or FAIL, as a check line reads.</summary>
-    private static string Yes(bool ok) => ok ? "OK" : "FAIL";
+    private static string Verdict(bool ok) => ok ? "OK" : "FAIL";
 
     /// <summary>What X1 the first line of a lines file holds.</summary>
     private static double LineX(string file) => Camera.Load(file).Lines[0].X1;
@@ -638,7 +637,7 @@ public static class DevShots
         Session.Notice -= note;
         foreach (string text in notices) report.AppendLine("setup: " + text);
         report.AppendLine($"setup: after: {Reading()}");
-        report.AppendLine($"setup: the engine is installed {Core.Engine.Installed}, ffmpeg found {Core.Ffmpeg.Ready}, install\\download left behind {Directory.Exists(Core.Paths.Install("download"))}");
+        report.AppendLine($"setup: the engine is installed {Engine.Installed}, ffmpeg found {Ffmpeg.Ready}, install\\download left behind {Directory.Exists(Paths.Install("download"))}");
         Save(window, Path.Combine(Dir, "scenario-setup-3-after.png"));
     }
 
@@ -659,7 +658,7 @@ public static class DevShots
         await Task.Delay(1500);
         Dialogs.Answer = null;
         report.AppendLine("offer: asked before the download: " + (asked ?? "NOTHING WAS ASKED").Replace("\n\n", " | "));
-        report.AppendLine($"offer: answered no - an installation runs: {Session.Busy} (must be False), the engine is installed: {Core.Engine.Installed}");
+        report.AppendLine($"offer: answered no - an installation runs: {Session.Busy} (must be False), the engine is installed: {Engine.Installed}");
         Save(window, Path.Combine(Dir, "scenario-offer.png"));
         // The question itself is shown on its own and shot; its answer does nothing.
         if (asked != null)
@@ -723,7 +722,7 @@ public static class DevShots
         // review.csv is removed and classify run again, so the classes are worked out without the
         // mark. The exit code is only reported.
         File.Delete(review);
-        int exit = await Core.Engine.RunAsync(new[] { "classify", "--run", run.Folder }, _ => { }, CancellationToken.None);
+        int exit = await Engine.RunAsync(new[] { "classify", "--run", run.Folder }, _ => { }, CancellationToken.None);
         report.AppendLine($"training: mark taken back (classify exit {exit}); classes " + Classes());
     }
 
@@ -733,7 +732,7 @@ public static class DevShots
         window.Go("results");
         await Task.Delay(3500);
         var view = window.View<ResultsView>("results");
-        string kept = Session.Settings.ReportFolder;
+        string reportFolderBefore = Session.Settings.ReportFolder;
         foreach (bool all in new[] { true, false })
         {
             string folder = Path.Combine(Dir, all ? "report-all" : "report-run");
@@ -751,7 +750,7 @@ public static class DevShots
         }
         await Task.Delay(400);
         Save(window, Path.Combine(Dir, "scenario-report.png"));
-        Session.Settings.ReportFolder = kept;
+        Session.Settings.ReportFolder = reportFolderBefore;
         Session.Settings.Save();
     }
 
@@ -764,7 +763,7 @@ public static class DevShots
         var player = view.PlayInFfplay();
         await Task.Delay(4000);
         report.AppendLine(player == null ? "player: ffplay did not start" : player.HasExited ? $"player: ffplay ended at once with code {player.ExitCode}" : "player: ffplay is running");
-        string overlay = Path.Combine(Core.Paths.State, "ffplay", "lines.png");
+        string overlay = Path.Combine(Paths.State, "ffplay", "lines.png");
         report.AppendLine($"player: overlay picture {(File.Exists(overlay) ? new FileInfo(overlay).Length + " bytes" : "missing")}");
         try
         {

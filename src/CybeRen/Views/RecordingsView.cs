@@ -56,9 +56,9 @@ public sealed class RecordingsView : UserControl
             var nameBlock = new StackPanel { Children = { name, folder } };
             var video = Ui.Text(recording.Exists ? recording.Info.Text : Lang.T("файл не найден"), "caption");
             if (!recording.Exists) Ui.Ink(video, "BurnInk");
-            var lines = recording.Placed;
-            var linesText = Ui.Text(lines ? Lang.T("линии расставлены") : Lang.T("линий нет"), "caption");
-            if (!lines) Ui.Ink(linesText, "AmberInk");
+            var placed = recording.Placed;
+            var linesText = Ui.Text(placed ? Lang.T("линии расставлены") : Lang.T("линий нет"), "caption");
+            if (!placed) Ui.Ink(linesText, "AmberInk");
             var runs = recording.Runs();
             var countedDot = Ui.Dot(runs.Count > 0 ? "Run" : "CrumbInk", 9);
             // This takes runs[0] as the latest run, so the label depends on Runs() listing the
@@ -89,7 +89,6 @@ public sealed class RecordingsView : UserControl
     // Forget a recording. The file, its run history and its project stay put.
     void Remove(Recording recording)
     {
-        // Only the list entry goes; the file on disk and its run history are not touched here.
         Session.Library.Items.Remove(recording);
         Session.Library.Save();
         // When the removed recording was the current one, selection moves to the first remaining
@@ -101,12 +100,12 @@ public sealed class RecordingsView : UserControl
     async Task AddFilesAsync()
     {
         if (Session.Owner is not { } owner) return;
-        var picked = await owner.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var picked = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = Lang.T("Записи с камер"), AllowMultiple = true,
             SuggestedStartLocation = await StartFolderAsync(owner),
-            FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType(Lang.T("Видео")) { Patterns = Library.VideoPatterns },
-                Avalonia.Platform.Storage.FilePickerFileTypes.All]
+            FileTypeFilter = [new FilePickerFileType(Lang.T("Видео")) { Patterns = Library.VideoPatterns },
+                FilePickerFileTypes.All]
         });
         // Picked items with no local path are dropped, so storage without a file system path adds
         // nothing.
@@ -116,7 +115,7 @@ public sealed class RecordingsView : UserControl
     async Task AddFolderAsync()
     {
         if (Session.Owner is not { } owner) return;
-        var picked = await owner.StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var picked = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = Lang.T("Папка с записями"),
             SuggestedStartLocation = await StartFolderAsync(owner)
@@ -129,7 +128,7 @@ public sealed class RecordingsView : UserControl
 
     // Where a file dialog should open: the folder the recordings live in, else
     // the folder one was last asked for.
-    static async Task<Avalonia.Platform.Storage.IStorageFolder?> StartFolderAsync(Avalonia.Controls.Window owner)
+    static async Task<IStorageFolder?> StartFolderAsync(Window owner)
     {
         var prefer = Session.Settings.RecordingsFolder;
         // The recordings folder is used only while it still exists; otherwise the last folder is

@@ -291,7 +291,7 @@ public sealed class SettingsView : UserControl
 
     private async Task ChooseRecordingsFolderAsync()
     {
-        Avalonia.Controls.Window? window = Session.Owner;
+        Window? window = Session.Owner;
         // Without an owner window no dialog can be shown, so the choice is silently skipped.
         if (window == null) return;
         string? folder = await Dialogs.PickFolder(window, Lang.T("Папка с записями"), Session.Settings.RecordingsFolder);
@@ -309,7 +309,7 @@ public sealed class SettingsView : UserControl
 
     private async Task ChooseReportFolderAsync()
     {
-        Avalonia.Controls.Window? window = Session.Owner;
+        Window? window = Session.Owner;
         if (window == null) return;
         string? folder = await Dialogs.PickFolder(window, Lang.T("Папка для отчётов"), Session.Settings.ReportFolder);
         if (folder != null && folder.Length > 0)
@@ -333,7 +333,7 @@ public sealed class SettingsView : UserControl
 
     private async Task ChooseWorkFolderAsync()
     {
-        Avalonia.Controls.Window? window = Session.Owner;
+        Window? window = Session.Owner;
         if (window == null)
         {
             // The chip may already show "folder" before any folder exists. Resetting it from the
@@ -369,7 +369,7 @@ public sealed class SettingsView : UserControl
         // An empty saved folder is shown as the default folder, the same one the mode handler
         // writes when switching to "folder".
         _keepsakeFolder.Text = folder
-            ? Path.Combine(Session.Settings.KeepsakeFolder.Length > 0 ? Session.Settings.KeepsakeFolder : Keepsake.DefaultFolder, "cyberen.json")
+            ? Path.Combine(Session.Settings.KeepsakeFolder.Length > 0 ? Session.Settings.KeepsakeFolder : Keepsake.DefaultFolder, Keepsake.FileName)
             : Lang.T("в папке каждой записи, рядом с видео");
     }
 
@@ -414,7 +414,7 @@ public sealed class SettingsView : UserControl
 
     private async Task ChooseTrainingFolderAsync()
     {
-        Avalonia.Controls.Window? window = Session.Owner;
+        Window? window = Session.Owner;
         if (window == null) return;
         string? folder = await Dialogs.PickFolder(window, Lang.T("Папка для данных обучения"),
             null);
@@ -430,7 +430,7 @@ public sealed class SettingsView : UserControl
 
     private async Task ChooseKeepsakeFolderAsync()
     {
-        Avalonia.Controls.Window? window = Session.Owner;
+        Window? window = Session.Owner;
         if (window == null) return;
         string? folder = await Dialogs.PickFolder(window, Lang.T("Папка для файла проекта"), null);
         if (folder != null && folder.Length > 0)
@@ -439,7 +439,7 @@ public sealed class SettingsView : UserControl
             Session.Settings.Save();
             // As with training, the label is updated in place with the file name cyberen.json
             // appended, the same way ShowKeepsake builds it.
-            _keepsakeFolder.Text = Path.Combine(folder, "cyberen.json");
+            _keepsakeFolder.Text = Path.Combine(folder, Keepsake.FileName);
         }
     }
 }
