@@ -11,7 +11,7 @@ using CybeRen.Core;
 
 namespace CybeRen.Views;
 
-/// <summary>Окно «Об программе»: версия, из чего работает, папки, где что лежит.</summary>
+/// <summary>Раздел «О программе»: версия, из чего работает, папки, где что лежит.</summary>
 public sealed class AboutView : UserControl
 {
     readonly Image _lockup;
@@ -34,8 +34,6 @@ public sealed class AboutView : UserControl
 
         Border Key(string keys, string what)
         {
-            // b captures the key cap border but is never read afterwards.
-            Border b;
             return new Border
             {
                 Classes = { "row" },
@@ -45,41 +43,41 @@ public sealed class AboutView : UserControl
                     Spacing = 10,
                     Children =
                     {
-                        (b = new Border { Classes = { "kbd" }, Child = new TextBlock { Text = keys, VerticalAlignment = VerticalAlignment.Center } }),
+                        new Border { Classes = { "kbd" }, Child = new TextBlock { Text = keys, VerticalAlignment = VerticalAlignment.Center } },
                         Ui.Text(what, "caption"),
                     },
                 },
             };
         }
 
-        var identity = Ui.Card(Lang.F("О ПРОГРАММЕ"),
+        var identity = Ui.Card(Lang.T("О ПРОГРАММЕ"),
             Ui.VStack(8,
                 _lockup,
-                Ui.Text(Lang.F("CybeRen") + " " + Version, "big"),
-                Ui.Note(Lang.F("Считает машины по записям обычных камер: сколько легковых, автобусов и грузовых сделали каждый манёвр. Линии и ворота проводятся на кадре каждой записи, потом очередь считается сама.")),
-                Ui.Note(Lang.F("Счёт идёт на этой машине: записи никуда не отправляются. Распознавание — Ultralytics YOLO (AGPL-3.0), видео — FFmpeg. Значки — Lucide (ISC), шрифт — JetBrains Mono (SIL OFL)."))));
+                Ui.Text(Lang.T("CybeRen") + " " + Version, "big"),
+                Ui.Note(Lang.T("Считает машины по записям обычных камер: сколько легковых, автобусов и грузовых сделали каждый манёвр. Линии и ворота проводятся на кадре каждой записи, потом очередь считается сама.")),
+                Ui.Note(Lang.T("Счёт идёт на этой машине: записи никуда не отправляются. Распознавание — Ultralytics YOLO (AGPL-3.0), видео — FFmpeg. Значки — Lucide (ISC), шрифт — JetBrains Mono (SIL OFL)."))));
 
-        var keysCard = Ui.Card(Lang.F("КЛАВИШИ"),
+        var keysCard = Ui.Card(Lang.T("КЛАВИШИ"),
             Ui.VStack(0,
-                Key(Lang.F("Ctrl+1 … Ctrl+8"), Lang.F("разделы по порядку")),
-                Key(Lang.F("Ctrl+J"), Lang.F("журнал")),
-                Key(Lang.F("F1"), Lang.F("документация")),
-                Key(Lang.F("Esc"), Lang.F("из УСТАНОВКИ, НАСТРОЕК и О ПРОГРАММЕ — назад к разделу работы; в КАМЕРЕ — вернуть указатель")),
-                Key(Lang.F("Пробел"), Lang.F("КАМЕРА: пустить или остановить видео")),
-                Key(Lang.F("← →"), Lang.F("КАМЕРА: кадр назад и вперёд")),
-                Key(Lang.F("Page Up  Page Down"), Lang.F("КАМЕРА: предыдущая и следующая запись")),
-                Key(Lang.F("Delete"), Lang.F("КАМЕРА: убрать выбранную линию или зону"))));
+                Key(Lang.T("Ctrl+1 … Ctrl+8"), Lang.T("разделы по порядку")),
+                Key(Lang.T("Ctrl+J"), Lang.T("журнал")),
+                Key(Lang.T("F1"), Lang.T("документация")),
+                Key(Lang.T("Esc"), Lang.T("из УСТАНОВКИ, НАСТРОЕК и О ПРОГРАММЕ — назад к разделу работы; в КАМЕРЕ — вернуть указатель")),
+                Key(Lang.T("Пробел"), Lang.T("КАМЕРА: пустить или остановить видео")),
+                Key(Lang.T("← →"), Lang.T("КАМЕРА: кадр назад и вперёд")),
+                Key(Lang.T("Page Up  Page Down"), Lang.T("КАМЕРА: предыдущая и следующая запись")),
+                Key(Lang.T("Delete"), Lang.T("КАМЕРА: убрать выбранную линию или зону"))));
 
-        var folders = Ui.Card(Lang.F("ПАПКИ"),
+        var folders = Ui.Card(Lang.T("ПАПКИ"),
             Ui.VStack(8,
                 Ui.Wrap(
-                    Ui.Btn(Lang.F("ПРОГРАММА"), () => Shell.Open(Paths.Root), null, Lang.F("Папка программы и её настроек."), "folder-open"),
-                    Ui.Btn(Lang.F("ЛИНИИ"), () => Shell.Open(Paths.Cameras), null, Lang.F("Расстановки записей: линии, ворота и зоны, по файлу на запись (config\\cameras рабочей папки)."), "folder-open"),
-                    Ui.Btn(Lang.F("ИТОГИ СЧЁТА"), () => Shell.Open(Paths.Output), null, Lang.F("По папке на каждую посчитанную запись (output рабочей папки)."), "folder-open"),
-                    Ui.Btn(Lang.F("ЖУРНАЛЫ"), () => Shell.Open(Paths.Logs), null, Lang.F("Журнал программы, по файлу на день (logs рабочей папки)."), "folder-open")),
+                    Ui.Btn(Lang.T("ПРОГРАММА"), () => Shell.Open(Paths.Root), null, Lang.T("Папка программы и её настроек."), "folder-open"),
+                    Ui.Btn(Lang.T("ЛИНИИ"), () => Shell.Open(Paths.Cameras), null, Lang.T("Расстановки записей: линии, ворота и зоны, по файлу на запись (config\\cameras рабочей папки)."), "folder-open"),
+                    Ui.Btn(Lang.T("ИТОГИ СЧЁТА"), () => Shell.Open(Paths.Output), null, Lang.T("По папке на каждую посчитанную запись (output рабочей папки)."), "folder-open"),
+                    Ui.Btn(Lang.T("ЖУРНАЛЫ"), () => Shell.Open(Paths.Logs), null, Lang.T("Журнал программы, по файлу на день (logs рабочей папки)."), "folder-open")),
                 Ui.Note(Paths.Root),
                 _workNote),
-            Lang.F("Программа переносная: её настройки лежат в её папке, а список записей, линии, итоги и журналы — в рабочей папке. Рабочая папка выбирается в НАСТРОЙКАХ; пока она не выбрана, это папка самой программы."));
+            Lang.T("Программа переносная: её настройки лежат в её папке, а список записей, линии, итоги и журналы — в рабочей папке. Рабочая папка выбирается в НАСТРОЙКАХ; пока она не выбрана, это папка самой программы."));
         // This runs once now so the note is right before any refresh, then again on every session
         // refresh and language change, because its text is translated and the work folder can be
         // changed in settings.

@@ -9,15 +9,15 @@ using System.Threading.Tasks;
 namespace CybeRen.Views;
 
 /// <summary>
-/// Diálogos modais do aplicativo.
+/// The program's modal dialogs.
 /// </summary>
 public static class Dialogs
 {
-    /// <summary>Hook usado pelos smoke-tests: responde aos confirms
-    /// automaticamente, sem abrir diálogo modal travando a sessão.</summary>
+    /// <summary>Hook for the smoke tests: answers confirmations by itself, without a modal dialog
+    /// that would block the session.</summary>
     public static System.Func<string, bool>? Answer { get; set; }
 
-    /// <summary>Pergunta simples; devolve true se o usuário confirmar.</summary>
+    /// <summary>A plain question; true when the user confirms.</summary>
     public static async Task<bool> Confirm(Window owner, string text, string yes, bool danger = false)
     {
         // When a test hook is set, no window opens; the hook's answer for this text is returned
@@ -31,13 +31,13 @@ public static class Dialogs
         return result;
     }
 
-    /// <summary>Monta a janela do confirm: Sim chama o callback e fecha,
-    /// Não/ESC fecham.</summary>
+    /// <summary>Builds the confirmation window: Yes calls the callback and closes,
+    /// Cancel and Esc close.</summary>
     public static Window Question(string text, string yes, bool danger, System.Action<bool> answered)
     {
         var w = new Window
         {
-            Title = "CybeRen", SizeToContent = SizeToContent.WidthAndHeight,
+            Title = MainWindow.ProgramName, SizeToContent = SizeToContent.WidthAndHeight,
             MinWidth = 420, MaxWidth = 640, CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false,
         };
@@ -66,12 +66,12 @@ public static class Dialogs
         return w;
     }
 
-    /// <summary>Aviso de 1 botão.</summary>
+    /// <summary>A notice with one button.</summary>
     public static async Task Info(Window owner, string text)
     {
         var w = new Window
         {
-            Title = "CybeRen", SizeToContent = SizeToContent.WidthAndHeight,
+            Title = MainWindow.ProgramName, SizeToContent = SizeToContent.WidthAndHeight,
             MinWidth = 420, MaxWidth = 720, CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false,
         };
@@ -83,7 +83,6 @@ public static class Dialogs
             MaxWidth = 660, MaxHeight = 420, AcceptsReturn = true,
         };
         tb.Classes.Add("field");
-        tb.TextWrapping = TextWrapping.Wrap;
         w.Content = new StackPanel
         {
             Margin = new Thickness(20, 18), Spacing = 16,
@@ -106,7 +105,7 @@ public static class Dialogs
         await w.ShowDialog(owner);
     }
 
-    /// <summary>Seletor de pasta.</summary>
+    /// <summary>Folder picker.</summary>
     public static async Task<string?> PickFolder(Window owner, string title, string? start = null)
     {
         var options = new FolderPickerOpenOptions { Title = title, AllowMultiple = false };
@@ -120,7 +119,7 @@ public static class Dialogs
         return picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
     }
 
-    /// <summary>Seletor de arquivo.</summary>
+    /// <summary>File picker.</summary>
     public static async Task<string?> PickFile(Window owner, string title, string filterName, params string[] patterns)
     {
         var picked = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -135,7 +134,7 @@ public static class Dialogs
         return picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
     }
 
-    /// <summary>Seletor de destino de salvamento.</summary>
+    /// <summary>Picker of where to save.</summary>
     public static async Task<string?> SaveFile(Window owner, string title, string suggestedName, string extension, string filterName)
     {
         var saved = await owner.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
