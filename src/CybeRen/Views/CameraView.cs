@@ -635,7 +635,7 @@ public sealed class CameraView : UserControl
     {
         if (_camera is null) return false;
         // A layout that fails validation is never written; its message is kept for
-        // SessionSaveEdits callers.
+        // Session.SaveEdits callers.
         string? problem = _camera.Problem();
         if (problem is not null)
         {

@@ -78,13 +78,13 @@ public sealed class LineCanvas: Control
     //
     //Кисть — из ресурсов темы; нет такой — белая.
     //
-    Avalonia.Media.IBrush Ink(string key) =>
-        Application.Current is { } app && app.TryGetResource(key, ActualThemeVariant, out var v) && v is Avalonia.Media.IBrush b
+    IBrush Ink(string key) =>
+        Application.Current is { } app && app.TryGetResource(key, ActualThemeVariant, out var v) && v is IBrush b
             ? b : Brushes.White;
 
     Typeface Face =>
-        new(Application.Current?.TryGetResource("FontUi", ActualThemeVariant, out var f) == true && f is FontFamily f2
-            ? f2 : FontFamily.Default,
+        new(Application.Current?.TryGetResource("FontUi", ActualThemeVariant, out var font) == true && font is FontFamily family
+            ? family : FontFamily.Default,
             weight: FontWeight.SemiBold);
 
     public override void Render(DrawingContext context)
@@ -148,19 +148,19 @@ public sealed class LineCanvas: Control
 
                 Point Head(Vector way)
                 {
-                    var tipPoint = middle + way * offset;
-                    var baseCentre = tipPoint + way * reach;
+                    var baseCentre = middle + way * offset;
+                    var apex = baseCentre + way * reach;
                     var across = new Vector(-way.Y, way.X) * (reach * 0.72);
                     var geometry = new StreamGeometry();
                     using (var ctx = geometry.Open())
                     {
-                        ctx.BeginFigure(baseCentre, true);
-                        ctx.LineTo(tipPoint + across, true);
-                        ctx.LineTo(tipPoint - across, true);
+                        ctx.BeginFigure(apex, true);
+                        ctx.LineTo(baseCentre + across, true);
+                        ctx.LineTo(baseCentre - across, true);
                         ctx.EndFigure(true);
                     }
                     context.DrawGeometry(ink, new Pen(Brushes.Black, 1.2) { LineJoin = PenLineJoin.Round }, geometry);
-                    return baseCentre;
+                    return apex;
                 }
 
                 var tip = Head(normal);
@@ -190,7 +190,7 @@ public sealed class LineCanvas: Control
     //
     //Подпись — на тёмной плашке, чтобы читалась поверх кадра.
     //
-    void Label(DrawingContext context, string text, Point at, Avalonia.Media.IBrush ink,
+    void Label(DrawingContext context, string text, Point at, IBrush ink,
                double size, bool centred, Vector? away = null)
     {
         if (text.Length == 0) return;
@@ -258,7 +258,7 @@ public sealed class LineCanvas: Control
             next = _camera.Lines.AsEnumerable().Reverse().FirstOrDefault(line =>
                 Distance(p, ToScreen(line.X1, line.Y1), ToScreen(line.X1, line.Y1)) <= HandleReach
                 || Distance(p, ToScreen(line.X2, line.Y2), ToScreen(line.X2, line.Y2)) <= HandleReach
-                || Distance(p, ToScreen(line.X1, line.Y1), ToScreen(line.X2, line.Y2)) <= 7);
+                || Distance(p, ToScreen(line.X1, line.Y1), ToScreen(line.X2, line.Y2)) <= BodyReach);
         // The cursor is changed only in select mode; drawing tools keep the cross set by Tool.
         if (_tool == "select") Cursor = new Cursor(next != null ? StandardCursorType.Hand : StandardCursorType.Arrow);
         if (next == _hover) return;
@@ -292,8 +292,8 @@ public sealed class LineCanvas: Control
         else if (_tool == "zone")
         {
             // Zone ids run "far", "far2", "far3"…, and the first one not in use is taken.
-            var id = Enumerable.Range(1, 99).First(n => _camera.Zones.All(z => z.Id != "far" + (n == 1 ? "" : n.ToString())));
-            var zone = new Zone { Id = "far" + (id == 1 ? "" : id.ToString()), X1 = (int)p.X, Y1 = (int)p.Y, X2 = (int)p.X, Y2 = (int)p.Y, Scale = 2 };
+            var number = Enumerable.Range(1, 99).First(n => _camera.Zones.All(z => z.Id != "far" + (n == 1 ? "" : n.ToString())));
+            var zone = new Zone { Id = "far" + (number == 1 ? "" : number.ToString()), X1 = (int)p.X, Y1 = (int)p.Y, X2 = (int)p.X, Y2 = (int)p.Y, Scale = 2 };
             _camera.Zones.Add(zone);
             Select(zone);
             _anchor = p;
@@ -360,7 +360,7 @@ public sealed class LineCanvas: Control
                 if (Distance(screen, corners[i], corners[i]) <= HandleReach) { _corner = i; _grab = Grab.ZoneCorner; return true; }
         }
         foreach (var line in _camera.Lines.AsEnumerable().Reverse())
-            if (Distance(screen, ToScreen(line.X1, line.Y1), ToScreen(line.X2, line.Y2)) <= 7)
+            if (Distance(screen, ToScreen(line.X1, line.Y1), ToScreen(line.X2, line.Y2)) <= BodyReach)
                 { Select(line); _grab = Grab.LineBody; return true; }
         foreach (var z in _camera.Zones.AsEnumerable().Reverse())
         {
@@ -368,7 +368,7 @@ public sealed class LineCanvas: Control
             var b = ToScreen(z.X2, z.Y1);
             var c = ToScreen(z.X2, z.Y2);
             var d = ToScreen(z.X1, z.Y2);
-            if (new[] { (a, b), (b, c), (c, d), (d, a) }.Any(edge => Distance(screen, edge.Item1, edge.Item2) <= 7))
+            if (new[] { (a, b), (b, c), (c, d), (d, a) }.Any(edge => Distance(screen, edge.Item1, edge.Item2) <= BodyReach))
                 { Select(z); _grab = Grab.ZoneEdge; return true; }
         }
         return false;
