@@ -243,8 +243,7 @@ def crop(rgb, w, h, box):
     x1, y1 = max(x1, x0 + 1), max(y1, y0 + 1)
     x1, y1 = min(x1, w), min(y1, h)
     x0, y0 = min(x0, x1 - 1), min(y0, y1 - 1)
-    cw = x1 - x0
-    return cw, y1 - y0, b"".join(bytes(rgb[(y * w + x0) * 3:(y * w + x1) * 3]) for y in range(y0, y1))
+    return x1 - x0, y1 - y0, b"".join(bytes(rgb[(y * w + x0) * 3:(y * w + x1) * 3]) for y in range(y0, y1))
 
 
 def put(img, w, h, x, y, color):

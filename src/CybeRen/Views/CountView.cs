@@ -17,7 +17,6 @@ public sealed class CountView : UserControl
     readonly TextBlock _deviceNote = Ui.Text("", "caption");
     readonly WrapPanel _machine = new() { Orientation = Orientation.Horizontal };
     string _machineShown = "";
-    DateTime _started;     // when the calculation started
 
     public CountView()
     {
@@ -146,12 +145,7 @@ public sealed class CountView : UserControl
 
         Session.Refresh += Show;
         Session.CurrentChanged += Show;
-        Session.BusyChanged += () =>
-        {
-            // The start time is taken only when work begins and no earlier count result exists.
-            if (Session.Busy && Session.LastCount == null) _started = DateTime.Now;
-            Show();
-        };
+        Session.BusyChanged += Show;
         // Progress events refresh only the run panel, not the queue.
         Session.Counting += p => ShowRuns();
         // Texts built in code are not retranslated by themselves, so the whole view is rebuilt
@@ -184,9 +178,9 @@ public sealed class CountView : UserControl
                 VerticalAlignment = VerticalAlignment.Center };
             var stamp = Ui.Text(r.Info.Text, "caption");
             var lines = Ui.Text(r.Placed ? Lang.T("линии расставлены") : Lang.T("линий нет"), "caption");
-            var st = Ui.Text(state, "caption"); st.Ink(ink);
+            var stateText = Ui.Text(state, "caption"); stateText.Ink(ink);
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("2*,170,*,2*"), ColumnSpacing = 12 };
-            Control[] cells = { name, stamp, lines, st };
+            Control[] cells = { name, stamp, lines, stateText };
             for (var c = 0; c < cells.Length; c++)
             {
                 cells[c].VerticalAlignment = VerticalAlignment.Center;

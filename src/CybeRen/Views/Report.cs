@@ -66,7 +66,7 @@ static class Report
         return Kinds.Where(set.Contains).Concat(set.Except(Kinds).OrderBy(c => c, StringComparer.Ordinal)).ToList();
     }
 
-    public static string Signed(int n) => n > 0 ? "+" + n.ToString(CultureInfo.InvariantCulture) : n.ToString(CultureInfo.InvariantCulture);
+    public static string Signed(int n) => n > 0 ? "+" + N(n) : N(n);
 
     static string N(int n) => n.ToString(CultureInfo.InvariantCulture);
 
@@ -187,12 +187,12 @@ static class Report
         main.Document = new W.Document(body);
         body.Append(Para(Lang.F("Итоги счёта: {0}", recording.Name), true, 32));
         body.Append(Para(recording.Path));
-        uint picture = 0;
+        uint pictureId = 0;
         foreach (var part in parts)
         {
             var s = part.Run.Summary;
             body.Append(Para(Heading(part.Run), true, 26));
-            if (part.Picture != null) body.Append(Picture(main, part.Picture, ++picture));
+            if (part.Picture != null) body.Append(Picture(main, part.Picture, ++pictureId));
             body.Append(Para(Lang.T("Итоги по манёврам и классам. Контрольные линии в строку ИТОГО не входят."), true));
             body.Append(Table(CountRows(s)));
             body.Append(Para(Lang.T("Сверка с ручным подсчётом"), true));
@@ -259,7 +259,7 @@ static class Report
         book.Workbook = new X.Workbook();
         var sheets = book.Workbook.AppendChild(new X.Sheets());
         var names = new HashSet<string>();
-        uint n = 0;
+        uint sheetId = 0;
         foreach (var part in parts)
         {
             var s = part.Run.Summary;
@@ -287,7 +287,7 @@ static class Report
             // Sheet names: at most 31 characters, none of []:*?/\ and no two alike.
             var name = new string(part.Run.Id.Where(ch => !"[]:*?/\\".Contains(ch)).Take(28).ToArray());
             while (!names.Add(name)) name = name[..Math.Min(name.Length, 26)] + " " + names.Count;
-            sheets.Append(new X.Sheet { Id = book.GetIdOfPart(sheet), SheetId = ++n, Name = name });
+            sheets.Append(new X.Sheet { Id = book.GetIdOfPart(sheet), SheetId = ++sheetId, Name = name });
         }
         book.Workbook.Save();
     }

@@ -231,9 +231,9 @@ public sealed class SetupView : UserControl
     /// </summary>
     private string Question(IReadOnlyList<Part> parts)
     {
-        var big = parts.Any(p => p.Id == "env");
+        var withEnvironment = parts.Any(p => p.Id == "env");
         var lines = new List<string>();
-        if (big)
+        if (withEnvironment)
         {
             // Engine.Installed decides whether the wording says reinstall or first install; the
             // size estimate depends on the last machine check.
@@ -251,12 +251,12 @@ public sealed class SetupView : UserControl
         var items = parts.Where(p => p.Id != "env")
             .Select(p => Lang.T(p.Name) + " — " + Lang.T(p.Hint)).ToList();
         if (items.Count > 0)
-            lines.Add(big
+            lines.Add(withEnvironment
                 ? Lang.F("Вместе с ним: {0}.", string.Join("; ", items))
                 : Lang.F("Будет скачано и установлено: {0}.", string.Join("; ", items)));
         // The Windows system install is mentioned only when the environment is part of the run and
         // the last check saw no runtime; an unknown machine gets the folder-only line.
-        lines.Add(Lang.T(big && _seen is { VcRedist: false }
+        lines.Add(Lang.T(withEnvironment && _seen is { VcRedist: false }
             ? "В Windows будет установлен Microsoft Visual C++ Redistributable: его требует PyTorch, и Windows спросит разрешение администратора. Всё остальное ставится в папку программы."
             : "В Windows ничего не ставится: всё идёт в папку программы."));
         lines.Add(Lang.T("Ход установки виден в журнале, её можно остановить кнопкой СТОП."));
@@ -336,7 +336,7 @@ public sealed class SetupView : UserControl
                 {
                     Text = title,
                     FontWeight = level == Level.Ok ? FontWeight.Normal : FontWeight.SemiBold,
-                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                    TextWrapping = TextWrapping.Wrap,
                 },
             },
         };
@@ -384,13 +384,13 @@ public sealed class SetupView : UserControl
                 ? v.GetString() : null;
             var torch = Str("torch");
             // Only a JSON true counts; a missing property or any other value means no CUDA.
-            var cuda = doctor is { } d2 && d2.TryGetProperty("cuda", out var c) && c.ValueKind == JsonValueKind.True;
+            var cuda = doctor is { } cudaDoctor && cudaDoctor.TryGetProperty("cuda", out var c) && c.ValueKind == JsonValueKind.True;
             var ultralytics = Str("ultralytics");
             var openvino = Str("openvino");
-            var directml = doctor is { } d4 && d4.TryGetProperty("directml", out var dm) && dm.ValueKind == JsonValueKind.True;
+            var directml = doctor is { } directmlDoctor && directmlDoctor.TryGetProperty("directml", out var dm) && dm.ValueKind == JsonValueKind.True;
             var tensorrt = Str("tensorrt");
-            if (doctor is { } d5) Session.TakeDoctor(d5);
-            var models = doctor is { } d3 && d3.TryGetProperty("models", out var m) && m.ValueKind == JsonValueKind.Array
+            if (doctor is { } doctorAnswer) Session.TakeDoctor(doctorAnswer);
+            var models = doctor is { } modelsDoctor && modelsDoctor.TryGetProperty("models", out var m) && m.ValueKind == JsonValueKind.Array
                 ? m.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : [];
             var ownFfmpeg = new[] { "ffmpeg", "ffprobe", "ffplay" }
                 .All(t => File.Exists(Path.Combine(Paths.FfmpegBin, t + ".exe")));
@@ -606,10 +606,10 @@ public sealed class SetupView : UserControl
         Ui.Ink(_plan, needed.Count == 0 ? "TextMuted" : "Run");
         // Counts the model that InstallNeededAsync adds alongside the environment, so the number
         // on the button matches how many installers will actually run.
-        var models_ = needed.Any(p => p.Id == "env") && _parts.Any(p => p.Id == "model" && p.Need == Need.WithEnvironment) ? 1 : 0;
+        var extraModel = needed.Any(p => p.Id == "env") && _parts.Any(p => p.Id == "model" && p.Need == Need.WithEnvironment) ? 1 : 0;
         _installNeededHint.Text = needed.Count == 0
             ? Lang.T("всё установлено")
-            : Lang.F("частей: {0}", needed.Count + models_);
+            : Lang.F("частей: {0}", needed.Count + extraModel);
         ApplyEnabled();
     }
 }
