@@ -43,15 +43,11 @@ namespace CybeRen
                 // Точку ищут по имени её родителя.
                 var parent = dot.Parent;
                 // Only an ellipse whose direct parent is that named presenter is tinted.
-                if (parent is ContentControl && parent.Name == "PART_ToggleIconPresenter")
+                if (parent is ContentControl && parent.Name == "PART_ToggleIconPresenter"
+                    && Current?.TryGetResource("Tangerine", Current.ActualThemeVariant, out var resource) == true
+                    && resource is IBrush brush)
                 {
-                    if (Current?.TryGetResource("Tangerine", Current.ActualThemeVariant, out var resource) == true)
-                    {
-                        if (resource is IBrush brush)
-                        {
-                            dot.Fill = brush;
-                        }
-                    }
+                    dot.Fill = brush;
                 }
             });
         }
